@@ -1,0 +1,13 @@
+namespace Tornelia.Stone.Network
+{
+	/// <summary>
+	///     Taken from Unity.UnityWebRequestMethod
+	/// </summary>
+	public enum WebRequestMethod
+	{
+		Get,
+		Post,
+		Head,
+		Delete
+	}
+}

@@ -1,0 +1,27 @@
+namespace Tornelia.Stone.Threading
+{
+	using System;
+	using UnityEngine;
+
+	public delegate void FutureCallback<T>(IFuture<T> future);
+
+	public interface IBackgroundWorker
+	{
+		void ExecuteOnBackgroundThread(Action action);
+	}
+
+	public interface IDispatcherImpl
+	{
+		bool IsMainThread { get; }
+
+		void InvokeAsync(Func<object> action, Action<object> onFinish);
+
+		void InvokeAsync(Action action);
+
+		void Invoke(Func<object> action, Action<object> onFinish);
+
+		void Invoke(Action action);
+
+		void TickOnMainThread();
+	}
+}

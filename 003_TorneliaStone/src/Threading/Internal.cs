@@ -1,0 +1,27 @@
+namespace Tornelia.Stone.Threading
+{
+	using System;
+
+	public enum FutureState
+	{
+		Pending,
+		Processing,
+		Success,
+		Error
+	}
+
+	public interface IFuture<T>
+	{
+		FutureState State { get; }
+
+		T Value { get; }
+
+		Exception Error { get; }
+
+		IFuture<T> OnSuccess(FutureCallback<T> callback);
+
+		IFuture<T> OnError(FutureCallback<T> callback);
+
+		IFuture<T> OnComplete(FutureCallback<T> callback);
+	}
+}

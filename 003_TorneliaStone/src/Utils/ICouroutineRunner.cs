@@ -1,0 +1,9 @@
+namespace Tornelia.Stone.Utils
+{
+	using System.Collections;
+
+	public interface ICouroutineRunner
+	{
+		void Run(IEnumerator coroutine);
+	}
+}

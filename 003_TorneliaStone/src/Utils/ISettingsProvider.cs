@@ -1,0 +1,7 @@
+namespace Tornelia.Stone.Utils
+{
+	public interface ISettingsProvider
+	{
+		Settings Instance { get; }
+	}
+}
