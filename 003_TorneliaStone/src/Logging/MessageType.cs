@@ -19,5 +19,6 @@ namespace Tornelia.Stone.Logging
 		Stats = 1 << 7,
 
 		Crash = 1 << 8,
+		Trace = 1 << 9,
 	}
 }

@@ -9,7 +9,7 @@ namespace Tornelia.Stone.Network
         public readonly long HTTPCode;
         public readonly string Error;
 
-        public HTTPResponseInfo(long httpCode, string error)
+        public HTTPResponseInfo(long httpCode, string error = null)
         {
             Timestamp = Time.SecondsSinceStartup;
             HTTPCode = httpCode;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Tornelia.Stone.Logging;
 using Tornelia.Stone.Network;
-using Tornelia.Stone.Pvr;
 using Tornelia.Stone.Resources.Internal;
 using Tornelia.Stone.Threading;
 using Tornelia.Stone.Utils;

@@ -11,6 +11,10 @@ namespace Tornelia.Stone.Utils
 		void Clear();
 	}
 
+	public interface ISetting
+	{
+	}
+
 	public interface ISetting<T> : ISetting, IEquatable<Setting>
 	{
 		new T Get();

@@ -21,7 +21,7 @@ namespace Tornelia.Stone.Resources.Internal
         public event Action<HTTPResponseInfo> OnHTTPResponse;
 
         private readonly ConcurrentQueue<RequestInfo> _pausedRequests = new ConcurrentQueue<RequestInfo>();
-        private readonly ConcurrentDictionary<string, RequestInfo> _downloading = new ConcurrentDictionary<string, RequestInfo>();
+        private readonly ConcurrentSortedDictionary<string, RequestInfo> _downloading = new ConcurrentSortedDictionary<string, RequestInfo>();
 
         private Action<DownloadException> _onRemoteError;
         private Action<string> _onLocalError;

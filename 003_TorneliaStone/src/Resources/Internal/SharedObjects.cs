@@ -107,6 +107,7 @@ namespace Tornelia.Stone.Resources.Internal
 			container.BindAsSingle<Settings>();
 			container.BindToAsSignle<IAssetsDownloadingProcessFactory, AssetsDownloadingProcessFactory>();
 			container.BindToAsSignle<ISettingFactory, Tornelia.Stone.Internal.StoneSettingFactory>();
+			container.BindToAsSignle<ISettingsProvider, Tornelia.Stone.Internal.SettingsProvider>();
 			container.BindToAsSignle<ICouroutineRunner, Utils.CouroutineRunnerDefault>();
 			container.BindToAsSignle<IAssetsToDownloadGatherer, AssetsToDownloadGatherer>();
 		}
