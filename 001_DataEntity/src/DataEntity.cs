@@ -457,7 +457,7 @@ namespace DataEntity
             for (int i = 0; i < _actions.Length; i++)
             {
                 PolicyAction action = _actions[i];
-                if (action as T != null)
+                if (action != null && action.GetType() == typeof(T))
                 {
                     return action as T;
                 }
@@ -989,12 +989,13 @@ namespace DataEntity
             {
                 return;
             }
-            List<object> theChildKeys = ChildrenKeys();
+            Entity parent = theChild ?? this;
+            List<object> theChildKeys = parent.ChildrenKeys();
             if (theChildKeys != null)
             {
                 for (int i = 0; i < theChildKeys.Count; i++)
                 {
-                    theChild = Get(theChildKeys[i]);
+                    theChild = parent.Get(theChildKeys[i]);
                     theChild?.ExecuteOnCreateChild(null);
                 }
             }

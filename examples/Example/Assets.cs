@@ -1,0 +1,10 @@
+namespace Example
+{
+    public static partial class Program
+    {
+        private static int RunAssets(string folder)
+        {
+            return 1;
+        }
+    }
+}
