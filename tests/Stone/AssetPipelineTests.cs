@@ -132,6 +132,17 @@ namespace Tornelia.Tests.Stone
         }
 
         [Fact]
+        public void A2_BytesFailingTheMd5AreRetriedThenReported()
+        {
+            DownloadList();
+            File.WriteAllText(Path.Combine(_served, "1_101.bundle"), "bundle ONE");
+            _manager.DownloadAssetPacks(n => { }, new PackDownloadingCallbacks { OnDownloadingProgress = p => { } }, null, new AssetsDownloadingConfig());
+            _host.RunUntil(() => _alerts.Any());
+            Assert.Equal("Fatal error while downloading assets", _alerts[0]);
+            Assert.Contains(_host.Infos, line => line.Contains("Too many assets downloading retries"));
+        }
+
+        [Fact]
         public void A2_OldNamedBundlesAreConvertedOnce()
         {
             DownloadList();
