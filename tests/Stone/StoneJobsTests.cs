@@ -45,9 +45,12 @@ namespace Tornelia.Tests.Stone
 
             var again = new StoneSettingFactory().Create<string>("gs_assets_list_uri");
             Assert.Equal("/list/", again.Get());
-            var sameStore = new Settings(new StoneSettingFactory());
-            sameStore.AssetsListURI.Set("/other");
-            Assert.Equal("/list/", setting.Get());
+            var factory = new StoneSettingFactory();
+            ISetting<string> reader = factory.Create<string>("shared");
+            ISetting<string> writer = factory.Create<string>("shared");
+            Assert.Null(reader.Get());
+            writer.Set("changed");
+            Assert.Equal("changed", reader.Get());
 
             first.AssetsDownloadURI.Set("/pack");
             ((Setting<string>)first.AssetsDownloadURI).StoreImmediately();
@@ -262,6 +265,46 @@ namespace Tornelia.Tests.Stone
             Assert.False(storage.FileExistsRelativePath("b/async.bin"));
             Assert.True(storage.RemoveFile("a/bytes.bin"));
             Assert.True(storage.RemoveDirectory("a", true));
+        }
+
+        [Fact]
+        public void S6_FileListCacheFollowsSavesAndRemovals()
+        {
+            FileStorage storage = FileStorage.Default;
+            storage.UseFileListCache = true;
+            Assert.True(storage.SaveFile("new.txt", "new"));
+            Assert.True(storage.FileExistsAbsolutePath(storage.GetAbsolutePath("new.txt")));
+            Assert.True(storage.Move("new.txt", "moved.txt"));
+            Assert.Contains("moved.txt", storage.GetFilesForDirectory(""));
+            Assert.True(storage.RemoveFile("moved.txt"));
+            Assert.False(storage.FileExistsAbsolutePath(storage.GetAbsolutePath("moved.txt")));
+        }
+
+        [Fact]
+        public void S10_CollectionExtensions()
+        {
+            var list = new List<int> { 1, 2, 3 };
+            var seen = new List<int>();
+            foreach (int item in list.Each())
+            {
+                seen.Add(item);
+            }
+            Assert.Equal(list, seen);
+            Assert.Equal(2, ListExtensions.Count(list, x => x > 1));
+            Assert.True(ListExtensions.All(list, x => x > 0));
+            Assert.False(ListExtensions.Any(list, x => x > 5));
+            Assert.Equal(2, ListExtensions.FirstOrDefault(list, x => x > 1));
+            Assert.Equal(3, list.AddUnique(3).AddUnique(4).Count - 1);
+            var dict = new Dictionary<string, int> { { "a", 1 }, { "b", 2 } };
+            Assert.Equal(1, DictionaryExtensions.Count(dict, kv => kv.Value > 1));
+            Assert.Equal("b", DictionaryExtensions.FirstOrDefault(dict, kv => kv.Value > 1).Key);
+            Assert.Contains("a", dict.ToStringFull());
+            int sum = 0;
+            foreach (int item in new HashSet<int> { 4, 5 }.Each())
+            {
+                sum += item;
+            }
+            Assert.Equal(9, sum);
         }
 
         [Fact]
