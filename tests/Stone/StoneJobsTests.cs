@@ -281,6 +281,20 @@ namespace Tornelia.Tests.Stone
         }
 
         [Fact]
+        public void S6_FailedWriteIsReportedAfterRetries()
+        {
+            Directory.CreateDirectory(Path.Combine(_host.Folder, "blocked"));
+            Assert.False(FileStorage.Default.SaveFile("blocked", "x", null, false, false));
+            Assert.Contains(_host.Errors, m => m.Contains("file storage: cannot save file"));
+
+            var reported = new List<string>();
+            FileStorage.Initialize(_host.Folder);
+            FileStorage.Default.SetSharedObjects(new SharedObjects { OnInternalError = reported.Add });
+            Assert.False(FileStorage.Default.SaveFile("blocked", "x", null, true, false));
+            Assert.Equal(new[] { "file storage: cannot save file" }, reported);
+        }
+
+        [Fact]
         public void S10_CollectionExtensions()
         {
             var list = new List<int> { 1, 2, 3 };
