@@ -182,11 +182,18 @@ namespace Tornelia.Tests.Stone
         {
             DownloadList();
             float progress = 0;
+            int left = -1;
             _manager.TotalProgressDelegate += p => progress = p;
+            _manager.DownloadsLeftDelegate += n => left = n;
             _manager.StartMeasureProgress();
             _manager.PauseDownload();
             bool loaded = false;
+            int loadedCount = 0;
+            int mostInFlight = 0;
+            _host.EachFrame += () => mostInFlight = Math.Max(mostInFlight, _manager.GetCurrentlyDownloadingCount());
+            _manager.GetAssetBundle(1, (info, unload) => loadedCount++);
             _manager.GetAssetBundle(2, (info, unload) => loaded = info != null);
+            Assert.Equal(2, _manager.GetAllCount());
             for (int i = 0; i < 20; i++)
             {
                 _host.Frame();
@@ -194,9 +201,35 @@ namespace Tornelia.Tests.Stone
             Assert.False(loaded);
             Assert.False(_manager.HasCachedAssetBundle(2));
             _manager.ResumeDownload();
-            _host.RunUntil(() => loaded);
+            _host.RunUntil(() => loaded && loadedCount == 1 && left == 0);
+            Assert.Equal(1f, progress);
+            Assert.Equal(1, mostInFlight);
             Assert.Equal(0, _manager.TotalPriorityQueuedCount());
             Assert.Equal(0, _manager.GetCurrentlyDownloadingCount());
+        }
+
+        [Fact]
+        public void A4_AbortAndQuitStopDownloads()
+        {
+            DownloadList();
+            bool? packed = null;
+            _manager.OnAssetPacksDownloadedOnce(ok => packed = ok);
+            _manager.DownloadAssetPacks(n => { }, new PackDownloadingCallbacks
+            {
+                OnDownloadingProgress = p => { }, OnInstallationStarted = () => { }, OnInstallationProgress = p => { }
+            }, null, new AssetsDownloadingConfig());
+            _manager.AbortDownloading();
+            _host.RunUntil(() => packed != null);
+
+            _manager.OnApplicationQuit();
+            bool loaded = false;
+            _manager.GetAssetBundle(2, (info, unload) => loaded = true);
+            for (int i = 0; i < 30; i++)
+            {
+                _host.Frame();
+            }
+            Assert.False(loaded);
+            Assert.Equal(1, _manager.TotalPriorityQueuedCount());
         }
 
         [Fact]
