@@ -83,12 +83,17 @@ namespace Tornelia.Tests.Stone
             var hidden = new List<string>();
             var stats = new List<string>();
             bool verbose = false;
+            typeof(StoneLog).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            StoneLog.Info("early one");
+            StoneLog.Info("early two");
             StoneLog.Initialize(new StoneLog.Config
             {
                 IsVerboseMode = () => verbose, LogInfo = m => infos.Add(m.ToString()), LogWarning = m => errors.Add("W" + m),
                 LogError = m => errors.Add("E" + m), ErrorLogger = (m, p) => hidden.Add(m), StatLogger = (m, p) => stats.Add(m),
                 MaxServerResponseMessage = 4
             });
+            Assert.Contains("early one", hidden[0]);
+            Assert.Contains("early two", hidden[1]);
             StoneLog.Info("quiet");
             StoneLog.Warning("careful", "why");
             StoneLog.Stat("counted");
