@@ -90,7 +90,6 @@ namespace AssetServer
 
         private byte[] Answer(string path)
         {
-            Dictionary<string, string> filesById = Assets().ToDictionary(a => a.Key[1], a => a.Value);
             if (path == ListPath)
             {
                 var list = Assets().Select(a => string.Format("\"{0}\":[{1},{2},\"{3}\",{4},true]",
@@ -104,6 +103,7 @@ namespace AssetServer
                 return null;
             }
             string[] ids = path.Substring(packPrefix.Length).TrimEnd('/').Split('_');
+            Dictionary<string, string> filesById = Assets().ToDictionary(a => a.Key[1], a => a.Value);
             if (ids.Any(id => !filesById.ContainsKey(id)))
             {
                 return null;

@@ -91,10 +91,7 @@ namespace Tornelia.Stone.Utils
         {
             lock (_free)
             {
-                if (!_free.Contains(buffer))
-                {
-                    _free.Push(buffer);
-                }
+                _free.Push(buffer);
             }
         }
     }
