@@ -24,11 +24,6 @@ namespace Tornelia.Tests.Stone
         private readonly List<string> _alerts = new List<string>();
         private ResourcesManager _manager;
 
-        private sealed class Clock : ITimestampGenerator
-        {
-            public double GetTimestamp() => 1000;
-        }
-
         public AssetPipelineTests()
         {
             _served = Path.Combine(_host.Folder, "served");
@@ -43,7 +38,7 @@ namespace Tornelia.Tests.Stone
 
         private ResourcesManager NewManager(string listUri = AssetFolderServer.ListPath)
         {
-            var manager = new ResourcesManager(new ResourcesManager.Config { Timestamper = new Clock(), OnShowAlertAndReload = _alerts.Add });
+            var manager = new ResourcesManager(new ResourcesManager.Config { Timestamper = new FixedTime(1000), OnShowAlertAndReload = _alerts.Add });
             Settings.Instance.AssetsListURI.Set(listUri);
             Settings.Instance.AssetsDownloadURI.Set(AssetFolderServer.PackPath);
             manager.Setup(_server.HostUri, "linux");

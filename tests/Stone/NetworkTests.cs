@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using Tornelia.Stone;
@@ -32,11 +31,7 @@ namespace Tornelia.Tests.Stone
 
         private static string RefusedUri()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return "http://127.0.0.1:" + port + "/";
+            return TestHttpServer.FreeLoopbackUri() + "/";
         }
 
         [Theory]

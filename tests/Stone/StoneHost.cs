@@ -11,6 +11,16 @@ using UnityEngine;
 namespace Tornelia.Tests.Stone
 {
     /// <summary>
+    /// A timestamp source that always answers the time it was made with.
+    /// </summary>
+    public sealed class FixedTime : ITimestampGenerator
+    {
+        private readonly double _time;
+        public FixedTime(double time) { _time = time; }
+        public double GetTimestamp() => _time;
+    }
+
+    /// <summary>
     /// Does the host's part for a test, as the game would in Unity: a temporary storage folder,
     /// the log, the main-thread dispatcher and the coroutine player loop, pumped frame by frame.
     /// </summary>

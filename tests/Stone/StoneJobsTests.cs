@@ -346,13 +346,6 @@ namespace Tornelia.Tests.Stone
             Assert.Contains("dataStaticBuffer cannot be null", errors);
         }
 
-        private sealed class FixedTime : ITimestampGenerator
-        {
-            private readonly double _time;
-            public FixedTime(double time) { _time = time; }
-            public double GetTimestamp() => _time;
-        }
-
         private sealed class Pooled : IPoolObject
         {
             private static int _ids;

@@ -20,14 +20,22 @@ namespace Tornelia.Tests.Stone
 
         public TestHttpServer()
         {
+            Uri = FreeLoopbackUri();
+            _listener.Prefixes.Add(Uri + "/");
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// The address of a port on 127.0.0.1 that was free a moment ago and that nothing listens on.
+        /// </summary>
+        public static string FreeLoopbackUri()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Uri = "http://127.0.0.1:" + port;
-            _listener.Prefixes.Add(Uri + "/");
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + port;
         }
 
         private void Serve()
