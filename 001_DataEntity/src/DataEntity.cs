@@ -28,7 +28,8 @@ namespace DataEntity
 
         public PolicyNode GetOrCreate(string key)
         {
-            PolicyNode node = Get(key);
+            PolicyNode node;
+            _children.TryGetValue(key, out node);
             if (node == null)
             {
                 node = new PolicyNode();
@@ -660,6 +661,11 @@ namespace DataEntity
                 if (key is int)
                 {
                     list.RemoveAt((int)key);
+                    for (int i = (int)key + 1; i <= list.Count; i++)
+                    {
+                        GetCached(i)?.Invalidate(false);
+                        _cache.Remove(GetKey(i));
+                    }
                 }
             }
         }

@@ -76,6 +76,25 @@ namespace Tornelia.Tests.DataEntityTests
         }
 
         [Fact]
+        public void D3_PolicyBesideAWildcardStandsOnItsOwnKeyInEitherOrder()
+        {
+            var label = new Policy(new Policy.DisableUpdateWithEmptyData());
+            var camels = new Policy(new Policy.DisableUpdateWithEmptyData());
+            var wildcardFirst = new Policies();
+            wildcardFirst.Add("caravan/<any>/label", label);
+            wildcardFirst.Add("caravan/camels", camels);
+            var exactFirst = new Policies();
+            exactFirst.Add("caravan/camels", camels);
+            exactFirst.Add("caravan/<any>/label", label);
+            foreach (Policies policies in new[] { wildcardFirst, exactFirst })
+            {
+                Assert.Same(camels, policies.GetPolicy("/caravan/camels"));
+                Assert.Null(policies.GetPolicy("/caravan/routes"));
+                Assert.Same(label, policies.GetPolicy("/caravan/routes/label"));
+            }
+        }
+
+        [Fact]
         public void D3_PolicyCallbacksAndEmptyUpdates()
         {
             var created = new List<string>();
@@ -117,6 +136,23 @@ namespace Tornelia.Tests.DataEntityTests
             Assert.False(name.IsValid);
             Assert.Null(name.Value<string>());
             Assert.Equal(4, root.ChildrenCount());
+        }
+
+        [Fact]
+        public void D4_RemovingAListChildShiftsTheChildrenPastIt()
+        {
+            Entity crew = Load("{\"crew\":[\"Amber\",\"Bodhi\",\"Cirrus\"]}")["crew"];
+            var names = new InterEntity(crew, false);
+            var second = new ValueEntity<string>(crew, false, 1);
+            Assert.Equal(new List<string> { "Amber", "Bodhi", "Cirrus" }, names.GetMyChildren(e => e.Value<string>()));
+            Assert.Equal("Bodhi", second.Value());
+            Entity cirrus = crew[2];
+
+            crew.RemoveChild(0);
+            Assert.Equal(new List<string> { "Bodhi", "Cirrus" }, names.GetMyChildren(e => e.Value<string>()));
+            Assert.Equal("Cirrus", second.Value());
+            Assert.False(cirrus.IsValid);
+            Assert.Throws<InvalidKeyException>(() => crew.Get(2));
         }
 
         [Fact]
