@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using AssetServer;
 using Tornelia.Stone.Logging;
@@ -23,6 +24,11 @@ namespace Example
 
         private static int RunAssets(string folder)
         {
+            if (!Directory.Exists(folder))
+            {
+                Console.WriteLine("No such folder: " + folder);
+                return 1;
+            }
             // The host's part: storage, log, main-thread dispatcher and the coroutine player loop.
             string storage = Path.Combine(Path.GetTempPath(), "tornelia-example-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(storage);
@@ -82,7 +88,7 @@ namespace Example
 
                 bool packed = false;
                 manager.OnAssetPacksDownloadedOnce(ok => packed = ok);
-                manager.DownloadAssetPacks(count => packed = true, new PackDownloadingCallbacks
+                manager.DownloadAssetPacks(count => { }, new PackDownloadingCallbacks
                 {
                     OnDownloadingProgress = progress => Console.WriteLine("Downloading packs: {0:P0}", progress),
                     OnInstallationStarted = () => Console.WriteLine("Installing packs"),
@@ -95,7 +101,7 @@ namespace Example
                 }
 
                 int loaded = 0;
-                int[] ids = { 1, 2, 3 };
+                int[] ids = server.GraphicsIds.ToArray();
                 foreach (int id in ids)
                 {
                     AssetBundleInfo info = manager.GetAssetBundleInfo(id);

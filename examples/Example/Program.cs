@@ -47,7 +47,7 @@ namespace Example
                     entity = int.TryParse(key, out index) ? entity.Get(index) : entity.Get(key);
                 }
             }
-            catch (DataEntity.Exceptions.InvalidKeyException e)
+            catch (Exception e)
             {
                 Console.WriteLine(e.Message);
                 return 1;

@@ -78,13 +78,20 @@ namespace AssetServer
 
         private void Answer(HttpListenerContext context)
         {
-            using (HttpListenerResponse response = context.Response)
+            HttpListenerResponse response = context.Response;
+            try
             {
                 byte[] body = Answer(context.Request.Url.AbsolutePath);
                 response.StatusCode = body == null ? 404 : 200;
                 body = body ?? Encoding.UTF8.GetBytes("not found");
                 response.ContentLength64 = body.Length;
                 response.OutputStream.Write(body, 0, body.Length);
+                response.Close();
+            }
+            catch (Exception e) when (e is HttpListenerException || e is IOException)
+            {
+                // The client hung up or a file vanished: this request ends, the server goes on.
+                response.Abort();
             }
         }
 
@@ -109,6 +116,14 @@ namespace AssetServer
                 return null;
             }
             return ids.SelectMany(id => File.ReadAllBytes(filesById[id])).ToArray();
+        }
+
+        /// <summary>
+        /// The graphics ids of the assets served.
+        /// </summary>
+        public IEnumerable<int> GraphicsIds
+        {
+            get { return Assets().Select(a => int.Parse(a.Key[0])); }
         }
 
         /// <summary>

@@ -173,6 +173,17 @@ namespace Tornelia.Tests.Stone
         }
 
         [Fact]
+        public void A3_BundleOverTheSingleDownloadBufferIsRefetchedWhole()
+        {
+            var big = new byte[600 * 1024];
+            new Random(4).NextBytes(big);
+            File.WriteAllBytes(Path.Combine(_served, "4_104.bundle"), big);
+            DownloadList();
+            Assert.NotNull(Load(4, out Action unload).Bundle);
+            Assert.Equal(big, File.ReadAllBytes(Stored(4)));
+        }
+
+        [Fact]
         public void A3_PausedDownloadsWaitForResume()
         {
             DownloadList();
