@@ -586,7 +586,7 @@ namespace DataEntity
         public static readonly Entity Invalid = new Entity { IsValid = false };
         private static ulong _uniqueID;
 
-        private readonly Dictionary<int, Entity> _cache = new Dictionary<int, Entity>();
+        private readonly Dictionary<string, Entity> _cache = new Dictionary<string, Entity>();
         private readonly Entity _parent;
         private object _data;
         private object _cachedValue;
@@ -629,14 +629,14 @@ namespace DataEntity
 
         #region internal structure access (children)
 
-        private int GetKey(object key)
+        private string GetKey(object key)
         {
             object theKey = key ?? Path;
             if (theKey == null)
             {
-                return 0;
+                return string.Empty;
             }
-            return theKey.ToString().GetHashCode();
+            return theKey.ToString();
         }
 
         private void Cache(Entity entity)
@@ -837,9 +837,13 @@ namespace DataEntity
 
         public void Update(string json)
         {
-            object data = Json.Deserialize<Dictionary<string, object>>(json);
-            data = data ?? Json.Deserialize<List<object>>(json);
+            object data = Json.Deserialize<Dictionary<string, object>>(json, false);
+            data = data ?? Json.Deserialize<List<object>>(json, false);
             data = data ?? Json.Deserialize<object>(json);
+            if (data == null && json?.Trim() != "null")
+            {
+                return;
+            }
 
             Update(data);
         }
@@ -892,7 +896,7 @@ namespace DataEntity
 
         public void Update(object updatedData)
         {
-            if (!IsValid && Path != null) // not for root!
+            if (!IsValid && (Path != null || ReferenceEquals(this, Invalid))) // not for root!
             {
                 Log.Action(this, EntityActionType.Update, "NOT VALID");
                 return;
@@ -1019,7 +1023,7 @@ namespace DataEntity
 
         private void RemoveAllChildren()
         {
-            foreach (KeyValuePair<int, Entity> child in _cache)
+            foreach (KeyValuePair<string, Entity> child in _cache)
             {
                 child.Value.Invalidate(false);
             }
@@ -1060,7 +1064,7 @@ namespace DataEntity
                 return default(T);
             }
 
-            if (_cachedValue == null)
+            if (!(_cachedValue is T))
             {
                 _cachedValue = Converter.ConvertToObject<T>(_data);
             }
@@ -1193,8 +1197,12 @@ namespace DataEntity
                 JToken jToken = JToken.Parse(json);
                 return ToObject(jToken) as T;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (logError)
+                {
+                    Log.Exception(e);
+                }
                 return null;
             }
         }

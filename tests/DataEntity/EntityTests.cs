@@ -26,6 +26,7 @@ namespace Tornelia.Tests.DataEntityTests
             Entity root = Load(Sample);
             Assert.Equal("Aria", root.Get("name").Value<string>());
             Assert.Equal(7, root["level"].Value<int>());
+            Assert.Equal("7", root["level"].Value<string>());
             Assert.Equal(1.5, root["rate"].Value<double>());
             Assert.Equal(Kind.Water, root["kind"].Value<Kind>());
             Assert.Equal("shield", root["items"][1]["n"].Value<string>());
@@ -194,6 +195,11 @@ namespace Tornelia.Tests.DataEntityTests
                 var required = new ValueEntity<string>(root, true, "missing");
                 Assert.Null(required.Value());
                 Assert.IsType<InvalidKeyException>(Assert.Single(errors));
+
+                Entity failed = InterEntity.GetChild(root, false, out Exception _, "missing");
+                failed.Update("{\"a\":1}");
+                Assert.False(failed.IsValid);
+                Assert.False(Entity.Invalid.IsValid);
             }
             finally
             {
@@ -233,6 +239,23 @@ namespace Tornelia.Tests.DataEntityTests
             Assert.Equal(1L, back["a"]);
             Assert.Equal(new List<object> { "x", true }, back["b"]);
             Assert.Null(Json.Deserialize<Dictionary<string, object>>("{not json"));
+
+            var errors = new List<Exception>();
+            LogException handler = errors.Add;
+            Log.LogException += handler;
+            try
+            {
+                Entity root = Load(Sample);
+                root.Update("{\"name\":");
+                Assert.Single(errors);
+                Assert.Equal("Aria", root["name"].Value<string>());
+                root.Update("null");
+                Assert.Equal(0, root.ChildrenCount());
+            }
+            finally
+            {
+                Log.LogException -= handler;
+            }
         }
     }
 }
