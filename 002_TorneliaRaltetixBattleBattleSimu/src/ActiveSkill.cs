@@ -176,7 +176,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
                     result = ActiveSkillEffect.ressurection(dstFighter);
                     break;
                 case ActiveSkillEffect.Enum.leach_heal_per:
-                    result = ActiveSkillEffect.leach_heal_per(srcFighter, dstFighter, this.getSkillValue(srcFighter, ActiveSkillEffect.Enum.melee_hit), this.value);
+                    result = ActiveSkillEffect.leach_heal_per(srcFighter, dstFighter, srcFighter.getDamage(), this.value);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -54,7 +54,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 	                enemyHp -= removeEnemyNormalHp;
 	            }
 
-	            if (enemyHp < 0)
+	            if (enemyHp <= 0)
 	            {
 	                return round;
 	            }

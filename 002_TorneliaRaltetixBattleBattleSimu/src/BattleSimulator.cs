@@ -107,6 +107,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			winner_team = -1;
 			battle_error = "";
 			client_log = new List<string>();
+			client_log_last_get_idx = 0;
 			hero_move_log = new List<string>();
 			globalBufs = new List<Buff>();
 		}

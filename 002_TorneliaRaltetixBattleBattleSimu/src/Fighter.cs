@@ -419,7 +419,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			double ticketMultiplier = 0;
 			if (json.ContainsKey("ticket_multiplier"))
 			{
-				ticketMultiplier = int.Parse(json["ticket_multiplier"].ToString());
+				ticketMultiplier = double.Parse(json["ticket_multiplier"].ToString());
 			}
 			return new Fighter(
 				int.Parse(json["id"].ToString()),
@@ -437,7 +437,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				ActiveSkill.parse((List<Object>)json["askills"]),
 				PassiveSkill.parse((List<Object>)json["pskills"]),
 				int.Parse(json["lives"].ToString()),
-				MinionModifier.none,
+				json.ContainsKey("ifa") ? (MinionModifier)Enum.Parse(typeof(MinionModifier), json["ifa"].ToString()) : MinionModifier.none,
 				int.Parse(json["ifa_param"].ToString()),
 				bossDamageArray,
 				ticketMultiplier
@@ -541,7 +541,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		/// </summary>
 		public void increaseAP(int by = 1)
 		{
-			action_points = Math.Min(20, action_points + 10 + by);
+			action_points = Math.Min(20, action_points + by);
 		}
 
 		/// <summary>
@@ -549,7 +549,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		/// </summary>
 		public void chargeAP(int ap)
 		{
-			action_points = action_points + 10 - ap;
+			action_points = action_points - ap;
 		}
 
 		/// <summary>
@@ -705,7 +705,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			int bump = 0;
 			if (ai == FighterAI.mob_campaign_boss && bossDamageArray != null)
 			{
-				int tickInterval = battle.getTurnsDamageIncrementInterval();
+				int tickInterval = Math.Max(1, battle.getTurnsDamageIncrementInterval());
 				int barrier = 0;
 				int limit = (turnsCnt / tickInterval) * tickInterval + tickInterval;
 				foreach (var kvp in bossDamageArray)

@@ -84,7 +84,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
                     if (d.isAlive() && d.isFullDefence(att))
                     {
                         // keep it as an option
-                        target = closestFullDef = d;
+                        closestFullDef = d;
                         break;
                     }
                 }

@@ -100,6 +100,21 @@ namespace Tornelia.Tests.Battle
         }
 
         [Fact]
+        public void B1_ParseReadsMinionModifierTicketMultiplierAndBossDamage()
+        {
+            var boss = Fighter(301, "mob_campaign_boss", 500, 15, new List<object>());
+            boss["ifa"] = "immune";
+            boss["ticket_multiplier"] = 1.5;
+            boss["dmg_array"] = new Dictionary<string, object> { { "5", 2 } };
+            var noIncrement = new Dictionary<string, object> { { "turns_select_dialogue", 100 }, { "turns_damage_increment", 0 } };
+            BattleSimulator battle = BattleSimulator.parseBattle(Input(team2: Team(Wave(boss, Fighter(302, "mob_campaign", 150, 15, new List<object>(), pos: 2))), extra: noIncrement));
+            battle.nextSimulationMove(false, "1-1");
+            Assert.Contains("{\"id\":-301,\"w\":1,\"hp\":500,", battle.getClientLog().First(l => l.StartsWith("[\"A\",{\"id\":1,")));
+            battle.simulateBattle();
+            Assert.Equal("", battle.getBattleError());
+        }
+
+        [Fact]
         public void B2_ClientMovesArePlayed()
         {
             BattleSimulator battle = Run(Input(), "1-1.1-1.1-1");
@@ -181,6 +196,32 @@ namespace Tornelia.Tests.Battle
         }
 
         [Fact]
+        public void B5_ActionPointsLifestealAndWaveTargeting()
+        {
+            var hero = Fighter(1, "player_campaign", 900, 40, new List<object> { Skill(1, "leach_heal_per", 50), Skill(2, "melee_hit", 100, ap: 2) });
+            var tank = Fighter(101, "mob_campaign", 5000, 15, new List<object>());
+            var input = Input(team2: Team(Wave(tank, Fighter(102, "mob_campaign", 150, 15, new List<object>(), pos: 2))));
+            ((Dictionary<string, object>)input["init"])["team1"] = Team(Wave(hero));
+            BattleSimulator battle = BattleSimulator.parseBattle(input);
+            battle.nextSimulationMove(false, "1-1");
+            Assert.Contains("\"+dmg=40\"", battle.getClientLog().Last(l => l.StartsWith("[\"A\",{\"id\":1,")));
+            battle.nextSimulationMove(false, "0-1");
+            battle.nextSimulationMove(false, "0-1");
+            battle.nextSimulationMove(false, "2-1");
+            Assert.Contains("\"ap\":0,", battle.getClientLog().Last(l => l.StartsWith("[\"W\",{\"id\":1,")));
+
+            tank["w"] = 2;
+            hero["pskills"] = new List<object>
+            {
+                new Dictionary<string, object> { { "trig", "persistent" }, { "trigp", 0 }, { "eff", "add_ap" }, { "ch", 100 }, { "val", 12 }, { "dur", 0 } }
+            };
+            battle = BattleSimulator.parseBattle(input);
+            battle.nextSimulationMove();
+            Assert.StartsWith("[\"A\",{\"id\":1,\"w\":1,\"hp\":900,\"ap\":12,", battle.getClientLog()[1]);
+            Assert.Contains("{\"id\":-102,", battle.getClientLog()[1]);
+        }
+
+        [Fact]
         public void B6_ResetReplaysAndLimitsEndTheBattle()
         {
             BattleSimulator battle = Run(Input());
@@ -189,6 +230,11 @@ namespace Tornelia.Tests.Battle
             battle.forceFirstTeam(1);
             battle.simulateBattle();
             Assert.Equal(log, battle.getFormattedClientLog());
+            battle.getLastClientLog();
+            battle.resetBattle(false);
+            battle.forceFirstTeam(1);
+            battle.simulateBattle();
+            Assert.Equal(battle.getClientLog(), battle.getLastClientLog());
 
             BattleSimulator limited = Run(Input(extra: new Dictionary<string, object> { { "turns_limit", 2 } }));
             Assert.Equal("lost", limited.getBattleResult());
