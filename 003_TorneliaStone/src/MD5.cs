@@ -19,7 +19,7 @@ namespace Tornelia.Stone
         const string SERIALIZED_MD5 = "md5String";
         public byte[] MD5BytesFragment { get; }
         public string MD5String => StringFormatter.BytesToHex(MD5BytesFragment);
-        public bool IsOnlyBeginning => MD5String.Length < 16;
+        public bool IsOnlyBeginning => MD5String.Length < 32;
         
         /// <summary>
         /// If no entry with that name exists, the bytes stay null.

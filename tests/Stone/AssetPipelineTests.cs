@@ -58,11 +58,10 @@ namespace Tornelia.Tests.Stone
             int? count = null;
             bool? packed = null;
             var progress = new List<float>();
-            _manager.OnAssetPacksDownloadedOnce(ok => packed = ok);
             _manager.DownloadAssetPacks(n => count = n, new PackDownloadingCallbacks
             {
                 OnDownloadingProgress = progress.Add, OnInstallationStarted = () => { }, OnInstallationProgress = progress.Add
-            }, null, new AssetsDownloadingConfig { MaxParallelDownloadingJobs = 2 });
+            }, ok => packed = ok, new AssetsDownloadingConfig { MaxParallelDownloadingJobs = 2 });
             _host.RunUntil(() => packed != null || _alerts.Any());
             Assert.Empty(_alerts);
             Assert.True(packed);
@@ -147,6 +146,11 @@ namespace Tornelia.Tests.Stone
             Assert.Equal(2, DownloadPacks());
             Assert.True(File.Exists(Stored(1)));
             Assert.True(Settings.Instance.WereOldBundlesConverted.Get());
+
+            string md5Two = Crypto.GenerateMD5(Encoding.UTF8.GetBytes("bundle two, longer"));
+            File.WriteAllText(Path.Combine(_host.Folder, "storage", "2_linux_" + md5Two + ".unity3d"), "stale");
+            Assert.Equal(0, DownloadPacks());
+            Assert.Equal("bundle two, longer", File.ReadAllText(Stored(2)));
         }
 
         [Fact]
@@ -184,14 +188,25 @@ namespace Tornelia.Tests.Stone
         }
 
         [Fact]
+        public void A3_BundleThatNeverLoadsIsRetriedThenReportedAsNull()
+        {
+            File.WriteAllBytes(Path.Combine(_served, "5_105.bundle"), new byte[0]);
+            DownloadList();
+            bool? failed = null;
+            _manager.GetAssetBundle(5, (info, unload) => failed = info == null);
+            _host.RunUntil(() => failed != null, 40);
+            Assert.True(failed);
+        }
+
+        [Fact]
         public void A3_PausedDownloadsWaitForResume()
         {
             DownloadList();
             float progress = 0;
             int left = -1;
+            var lefts = new List<int>();
             _manager.TotalProgressDelegate += p => progress = p;
-            _manager.DownloadsLeftDelegate += n => left = n;
-            _manager.StartMeasureProgress();
+            _manager.DownloadsLeftDelegate += n => lefts.Add(left = n);
             _manager.PauseDownload();
             bool loaded = false;
             int loadedCount = 0;
@@ -199,6 +214,7 @@ namespace Tornelia.Tests.Stone
             _host.EachFrame += () => mostInFlight = Math.Max(mostInFlight, _manager.GetCurrentlyDownloadingCount());
             _manager.GetAssetBundle(1, (info, unload) => loadedCount++);
             _manager.GetAssetBundle(2, (info, unload) => loaded = info != null);
+            _manager.StartMeasureProgress();
             Assert.Equal(2, _manager.GetAllCount());
             for (int i = 0; i < 20; i++)
             {
@@ -209,6 +225,7 @@ namespace Tornelia.Tests.Stone
             _manager.ResumeDownload();
             _host.RunUntil(() => loaded && loadedCount == 1 && left == 0);
             Assert.Equal(1f, progress);
+            Assert.Contains(1, lefts);
             Assert.Equal(1, mostInFlight);
             Assert.Equal(0, _manager.TotalPriorityQueuedCount());
             Assert.Equal(0, _manager.GetCurrentlyDownloadingCount());
@@ -245,6 +262,22 @@ namespace Tornelia.Tests.Stone
             _manager.DownloadAssetsList(ok => { }, "crc-1");
             _host.RunUntil(() => _alerts.Count > 0);
             Assert.Equal("Assets list URI is empty", _alerts[0]);
+
+            _alerts.Clear();
+            _manager = NewManager("/assets/pack/101/");
+            bool? listed = null;
+            _manager.DownloadAssetsList(ok => listed = ok, "crc-1");
+            _host.RunUntil(() => listed != null);
+            Assert.False(listed);
+            _host.RunUntil(() => _alerts.Count > 0);
+            Assert.Contains("failed after too many retries", _alerts[0]);
+
+            listed = null;
+            _manager = NewManager();
+            Settings.Instance.CachedAssetsListCRC.Set("crc-9");
+            Settings.Instance.CachedAssetsList.Delete();
+            _manager.DownloadAssetsList(ok => listed = ok, "crc-9");
+            Assert.False(listed);
 
             // The game reloads after the alert: it sets its host up again.
             Settings.Instance.AssetsListURI.Set(AssetFolderServer.ListPath);

@@ -205,6 +205,9 @@ namespace Tornelia.Tests.Stone
             Assert.Equal(done.SessionID, requestDone.SessionID);
             Assert.Equal(WebRequestApi.DotNet, requestDone.WebRequestApi);
             Assert.Contains(requestDone.AuxiliaryKeys, kv => kv.Key == "caller");
+            NetworkBasicSnapshot copy = Converter.DeepClone(done);
+            copy.AddAuxiliaryInfo("copied", "yes");
+            Assert.Contains(copy.AuxiliaryKeys, kv => kv.Key == "copied");
 
             string json = JsonConvert.SerializeObject(done);
             Assert.Contains("\"NetworkType\":\"NotReachable\"", json);

@@ -138,6 +138,18 @@ namespace Tornelia.Tests.Stone
             Assert.False(later);
             Dispatcher.TickOnMainThread();
             Assert.True(later);
+
+            var thrower = new Thread(() => Dispatcher.Invoke(() => throw new InvalidOperationException("work failed"))) { IsBackground = true };
+            thrower.Start();
+            Assert.Throws<InvalidOperationException>(() => _host.RunUntil(() => false));
+            Assert.True(thrower.Join(2000));
+
+            Dispatcher.Initialize(new DispatcherSynchronous());
+            object ran = null;
+            Dispatcher.InvokeAsync(() => ran = 1, null);
+            Assert.Equal(1, ran);
+            Dispatcher.Invoke(() => ran = 2, null);
+            Assert.Equal(2, ran);
             Assert.Throws<ArgumentNullException>(() => Dispatcher.Initialize(null));
         }
 
@@ -276,7 +288,17 @@ namespace Tornelia.Tests.Stone
         public void S6_FileListCacheFollowsSavesAndRemovals()
         {
             FileStorage storage = FileStorage.Default;
+            Assert.True(storage.SaveFile("old.txt", "old"));
             storage.UseFileListCache = true;
+            Assert.True(storage.FileExistsRelativePath("old.txt"));
+            foreach (string name in new[] { "a/moved1.txt", "a/sub/moved2.txt", "ab/moved3.txt" })
+            {
+                Assert.True(storage.SaveFile(name, "x"));
+            }
+            storage.RemoveFilesWithPrefix("a", "moved");
+            Assert.False(storage.FileExistsRelativePath("a/moved1.txt"));
+            Assert.True(storage.FileExistsRelativePath("a/sub/moved2.txt"));
+            Assert.True(storage.FileExistsRelativePath("ab/moved3.txt"));
             Assert.True(storage.SaveFile("new.txt", "new"));
             Assert.True(storage.FileExistsAbsolutePath(storage.GetAbsolutePath("new.txt")));
             Assert.True(storage.Move("new.txt", "moved.txt"));
@@ -393,6 +415,8 @@ namespace Tornelia.Tests.Stone
             Assert.Equal(new byte[] { 1, 2 }, Crypto.EncryptDecrypt(Crypto.EncryptDecrypt(new byte[] { 1, 2 }, 7), 7));
             Assert.True(StoneMD5.FromString(md5).Match(StoneMD5.FromString("900150")));
             Assert.False(StoneMD5.FromString(md5).Match(StoneMD5.FromString("900151")));
+            Assert.True(StoneMD5.FromString("900150983cd24fb0d6963f7d").IsOnlyBeginning);
+            Assert.False(StoneMD5.FromString(md5).IsOnlyBeginning);
             Assert.Equal("0aff", StringFormatter.BytesToHex(new byte[] { 10, 255 }));
             var clone = Converter.DeepClone(StoneMD5.FromString(md5));
             Assert.Equal(md5, clone.MD5String);

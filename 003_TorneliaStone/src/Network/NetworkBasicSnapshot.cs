@@ -75,11 +75,17 @@ namespace Tornelia.Stone.Network
 		/// </summary>
 		public List<KeyValuePair<string, string>> AuxiliaryKeys = new List<KeyValuePair<string, string>>();
 		/// <summary>
-		/// The lock object is excluded from binary serialization. Because it is private,
-		/// Newtonsoft.Json also skips it by default.
+		/// The lock object is excluded from binary serialization and made again after it. Because
+		/// it is private, Newtonsoft.Json also skips it by default.
 		/// </summary>
 		[NonSerialized]
-		private readonly object _auxiliaryKeysSync = new object();
+		private object _auxiliaryKeysSync = new object();
+
+		[OnDeserialized]
+		private void OnDeserialized(StreamingContext context)
+		{
+			_auxiliaryKeysSync = new object();
+		}
 
 		public void AddAuxiliaryInfo(string key, string value)
 		{

@@ -454,7 +454,7 @@ namespace Tornelia.Stone.Network
                 }
 
                 var pingResults = new PingResults();
-                var resHandle = new ManualResetEvent(false);
+                using var resHandle = new ManualResetEvent(false);
 
                 CoroutineRunner.Run(PeformPingCorutine(ipAddress.ToString(), pingResults, resHandle));
                 resHandle.WaitOne();

@@ -68,7 +68,7 @@ namespace Tornelia.Stone.PoolingSystem
             
 
             var result = pool.Get();
-            if(result.GetType() != typeof(T))
+            if(!(result is T))
             {
                 Log.Error("POOL MANAGER: returned prefab from pool is not of expected type: " + typeof(T));
                 return default(T);

@@ -39,7 +39,9 @@ namespace Tornelia.Stone.Resources
 
         public bool LogEnabled { get; set; }
 
-        public bool UseFileListCache { get; set; }
+        private bool _useFileListCache;
+
+        public bool UseFileListCache { get { return _useFileListCache; } set { _useFileListCache = value; CacheFilePaths(); } }
 
         public string PersistentDataPath { get { return _persistentDataPath; } }
 
@@ -319,9 +321,13 @@ namespace Tornelia.Stone.Resources
             if (UseFileListCache)
             {
                 HashSet<string> filesToRemove = new HashSet<string>();
+                string dirPath = dir.TrimEnd(_fileSystem.Path.DirectorySeparatorChar, _fileSystem.Path.AltDirectorySeparatorChar);
                 foreach (var file in _storedFiles.CopySet().Each())
                 {
-                    if (file.Contains(dir) && _fileSystem.Path.GetFileName(file).StartsWith(prefix))
+                    bool inDir = option == SearchOption.TopDirectoryOnly
+                        ? _fileSystem.Path.GetDirectoryName(file) == dirPath
+                        : file.StartsWith(dirPath + _fileSystem.Path.DirectorySeparatorChar);
+                    if (inDir && _fileSystem.Path.GetFileName(file).StartsWith(prefix))
                     {
                         filesToRemove.Add(file);
                     }

@@ -148,6 +148,7 @@ namespace Tornelia.Stone.Resources
         public void DownloadAssetPacks(Action<int> onNoPacksToDownload, PackDownloadingCallbacks callbacks,
             Action<bool> onLoad, AssetsDownloadingConfig config)
         {
+            OnAssetPacksDownloadedOnce(onLoad);
             _shared.AssetsDownloadingManager.DownloadAssets(onNoPacksToDownload, callbacks, config);
         }
 

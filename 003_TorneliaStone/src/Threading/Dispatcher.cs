@@ -110,7 +110,7 @@ namespace Tornelia.Stone.Threading
 		public void Invoke(Func<object> action, Action<object> onFinish)
 		{
 			// A fresh event per call pairs this waiter with exactly one queued callback.
-			var reset = new AutoResetEvent(false);
+			using var reset = new AutoResetEvent(false);
 			// On the main thread the work runs inline and no wait happens. Waiting there would
 			// block forever, because the tick that sets the event would never run.
 			if(InvokeAsyncAndReset(action, onFinish, reset))
@@ -121,7 +121,7 @@ namespace Tornelia.Stone.Threading
 
 		public void Invoke(Action action)
 		{
-			var reset = new AutoResetEvent(false);
+			using var reset = new AutoResetEvent(false);
 			if(InvokeAndReset(action, reset))
 			{
 				reset.WaitOne();
@@ -195,16 +195,21 @@ namespace Tornelia.Stone.Threading
 				// A null _action marks the function form. Invoke(null) from another thread lands
 				// here with no function and no onFinish, so data is null and only the event is
 				// set, which releases the waiter.
-				if(_action == null)
+				try
 				{
-					var data = _function?.Invoke();
-					_onFinish?.Invoke(data);
-					_reset?.Set();
-					return;
-				}
+					if(_action == null)
+					{
+						var data = _function?.Invoke();
+						_onFinish?.Invoke(data);
+						return;
+					}
 
-				_action();
-				_reset?.Set();
+					_action();
+				}
+				finally
+				{
+					_reset?.Set();
+				}
 			}
 		}
 	}
@@ -217,7 +222,8 @@ namespace Tornelia.Stone.Threading
 		public bool IsMainThread { get; } = true;
 		public void InvokeAsync(Func<object> action, Action<object> onFinish)
 		{
-			onFinish(action?.Invoke());
+			var data = action?.Invoke();
+			onFinish?.Invoke(data);
 		}
 
 		public void InvokeAsync(Action action)
@@ -227,7 +233,8 @@ namespace Tornelia.Stone.Threading
 
 		public void Invoke(Func<object> action, Action<object> onFinish)
 		{
-			onFinish(action?.Invoke());
+			var data = action?.Invoke();
+			onFinish?.Invoke(data);
 		}
 
 		public void Invoke(Action action)

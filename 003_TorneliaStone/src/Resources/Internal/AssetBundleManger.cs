@@ -142,6 +142,8 @@ namespace Tornelia.Stone.Resources.Internal
             if (tryCount >= BUNDLE_LOAD_MAX_TRIES)
             {
                 Log.Error("Bundle loading failed after too many retries", " Graphics id: ", info.GraphicsId);
+                onProgress?.Invoke(1f);
+                onLoad?.Invoke(null, () => { });
                 return;
             }
 
@@ -556,6 +558,7 @@ namespace Tornelia.Stone.Resources.Internal
             {
                 Log.Info("Failed bundle: ", assetBundle.GraphicsId, " Retry count: ", retryCount);
                 _shared.OnInternalError.Invoke("Could not download single bundle after some retries");
+                callback(null);
                 return;
             }
 
@@ -680,6 +683,12 @@ namespace Tornelia.Stone.Resources.Internal
                 var id = info?.GraphicsId;
                 AssetProfiler.Mark(id.Value, "retrying download"); 
                 _downloadingBundleRef.Remove(bundleRef);
+                // A bundle that did not load goes back to its requests, which retry it. A null
+                // resource comes with an internal error, whose reload drops the requests.
+                for (int i = 0; i < onLoad.Count && resource != null; ++i)
+                {
+                    onLoad[i]?.Invoke(resource, () => { });
+                }
                 DownloadNextAsset();
             }
 

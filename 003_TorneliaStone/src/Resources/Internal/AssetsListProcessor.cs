@@ -48,6 +48,7 @@ namespace Tornelia.Stone.Resources.Internal
             if (_isDownloading)
             {
                 Log.Info("Already downloading assets list!");
+                return;
             }
 
             string uri = _settings.AssetsListURI.Get();
@@ -80,6 +81,7 @@ namespace Tornelia.Stone.Resources.Internal
             {
                 _isDownloading = false;
                 Log.Error("Error while downloading assets list", "Exception " + e);
+                TriggerGotAssetsListOnce(false);
             }
         }
 
@@ -170,6 +172,7 @@ namespace Tornelia.Stone.Resources.Internal
                     if (!DownloadAssetPackAssetsList(uri, newAssetsCRC, ++retyCount))
                     {
                         _isDownloading = false;
+                        TriggerGotAssetsListOnce(false);
                     }
                     return;
                 }
@@ -215,7 +218,7 @@ namespace Tornelia.Stone.Resources.Internal
 
             this.GotAssetsListOnceDelegate = (x) =>
             {
-                this.WasListUpdated = true;
+                this.WasListUpdated |= x;
                 triggerOnce(x);
             };
 

@@ -77,7 +77,7 @@ namespace Tornelia.Stone.Resources.Internal
 			progress = Mathf.Max(progress, _previousProgress);
 
 			this.TotalProgressDelegate?.Invoke(progress);
-			this.OnDownloadsLeft?.Invoke(currentMaximumDownloadCount);
+			this.OnDownloadsLeft?.Invoke(priorityQueueCount + currentlyDownloadingCount);
 			this._previousProgress = progress;
 		}
 

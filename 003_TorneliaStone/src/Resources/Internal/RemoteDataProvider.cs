@@ -121,6 +121,7 @@ namespace Tornelia.Stone.Resources.Internal
 
             System.Net.HttpWebResponse response = webException?.Response as System.Net.HttpWebResponse;
             Log.ServerResponse(info.Uri, string.Empty, response != null ? (long)response.StatusCode : 0);
+            response?.Close();
 
             if (!info.RetryOnFail && retryCount > 0)
             {
@@ -369,7 +370,7 @@ namespace Tornelia.Stone.Resources.Internal
                 if (silentRetry)
                 {
                     Log.Info("Silent retry...");
-                    Download(info, retryCount, exception);
+                    Download(info, retryCount + 1, exception);
                 }
                 else if (exception != null)
                 {

@@ -94,7 +94,7 @@ namespace Tornelia.Stone.Resources.AssetsDownloading.Internal
             string uri = _parameters.Uri.Replace("_ids_", idsString);
             uri = uri.TrimEnd('/') + "/";
 
-            var obtainEvent = new ManualResetEvent(false);
+            using var obtainEvent = new ManualResetEvent(false);
 
             LogInfo("Downloading assets: " + uri);
             _remoteDataProvider.ObtainStaticData(uri, (data, length) =>

@@ -105,6 +105,7 @@ namespace Tornelia.Stone.Resources.AssetsDownloading.Internal
                 Log.Info("Fatal error while downloading assets exception: " + reason);
 
                 _sharedObjects.OnInternalError("Fatal error while downloading assets");
+                TriggerGotAssetPacksOnce(false);
                 yield break;
             }
 

@@ -96,6 +96,7 @@ namespace Tornelia.Stone.Resources.AssetsDownloading.Internal
 								if (!_storageProvider.MoveDataFile(filename, bundleInfo.FileName))
 								{
 									logger.Warning($"Could not move file '{filename}' to '{bundleInfo.FileName}'");
+									continue;
 								} else
 								{
 									logger.Info($"Renamed file '{filename}' to '{bundleInfo.FileName}'");
