@@ -115,6 +115,9 @@ namespace Tornelia.Tests.DataEntityTests
             root.Update("{\"hero\":{\"hp\":6},\"keep\":{}}");
             Assert.Equal(new[] { "/hero/hp" }, updated);
             Assert.Equal(1, root["keep"].ChildrenCount());
+            created.Clear();
+            root.Update("{\"mage\":{\"hp\":3}}");
+            Assert.Equal(new[] { "/mage/hp" }, created);
 
             root["hero"].RemoveChild("hp");
             Assert.Equal(new[] { "/hero/hp" }, invalidated);
