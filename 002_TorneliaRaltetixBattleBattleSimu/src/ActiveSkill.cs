@@ -100,13 +100,13 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
         {
             this.value = val;
         }
-        public int getSkillValue(Fighter fighter, ActiveSkillEffect.Enum forcedActiveSkillEffect = 0)
+        public int getSkillValue(Fighter fighter, ActiveSkillEffect.Enum forcedActiveSkillEffect = ActiveSkillEffect.Enum.none)
         {
-            // 0 = use the internal skill effect
+            // none = use the internal skill effect
             // otherwise this is used in simulation
-            ActiveSkillEffect.Enum badReference = forcedActiveSkillEffect == 0 ? this.active_skill_effect : forcedActiveSkillEffect;
+            ActiveSkillEffect.Enum effect = forcedActiveSkillEffect == ActiveSkillEffect.Enum.none ? this.active_skill_effect : forcedActiveSkillEffect;
 
-            switch (badReference)
+            switch (effect)
             {
                 case ActiveSkillEffect.Enum.melee_hit:
                     if (this.value <= 0)

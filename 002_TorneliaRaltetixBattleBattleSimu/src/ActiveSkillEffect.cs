@@ -113,10 +113,10 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
                 wasDodge = true;
             }
 
-            var ticketMultipler = attacker.getTicketMultiplier();
-            if (ticketMultipler > 1)
+            var ticketMultiplier = attacker.getTicketMultiplier();
+            if (ticketMultiplier > 1)
             {
-                damage = GMath.Floor(damage * ticketMultipler);
+                damage = GMath.Floor(damage * ticketMultiplier);
             }
 
             if (simulationOnly)
@@ -187,10 +187,10 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
                 damage = GMath.Round(damage*attacker.getCritValue());
             }
 
-            var ticketMultipler = attacker.getTicketMultiplier();
-            if (ticketMultipler > 1)
+            var ticketMultiplier = attacker.getTicketMultiplier();
+            if (ticketMultiplier > 1)
             {
-                damage = GMath.Floor(damage * ticketMultipler);
+                damage = GMath.Floor(damage * ticketMultiplier);
             }
 
             if (simulationOnly)

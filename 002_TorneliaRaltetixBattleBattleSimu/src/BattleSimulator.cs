@@ -12,32 +12,32 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		public BattleSimulator(IEnumerable<List<Fighter>> team1, IEnumerable<List<Fighter>> team2, int seed = 0)
 		{
 			random = new CrossPlatformRand((seed > 0) ? seed : new System.Random().Next(1, 100000000));
-			int num = 1;
+			int next_passive_skill_id = 1;
 			this.team1 = new List<List<Fighter>>();
-			foreach (List<Fighter> list in team1)
+			foreach (List<Fighter> wave in team1)
 			{
-				List<Fighter> list2 = new List<Fighter>();
-				foreach (Fighter fighter in list)
+				List<Fighter> wave_copy = new List<Fighter>();
+				foreach (Fighter fighter in wave)
 				{
-					fighter.initMissingParams(this, 1, ref num);
-					list2.Add(fighter);
+					fighter.initMissingParams(this, 1, ref next_passive_skill_id);
+					wave_copy.Add(fighter);
 				}
-				this.team1.Add(list2);
+				this.team1.Add(wave_copy);
 			}
 			this.team2 = new List<List<Fighter>>();
-			foreach (List<Fighter> list3 in team2)
+			foreach (List<Fighter> wave in team2)
 			{
-				List<Fighter> list4 = new List<Fighter>();
-				foreach (Fighter fighter2 in list3)
+				List<Fighter> wave_copy = new List<Fighter>();
+				foreach (Fighter fighter in wave)
 				{
-					fighter2.initMissingParams(this, 2, ref num);
-					list4.Add(fighter2);
+					fighter.initMissingParams(this, 2, ref next_passive_skill_id);
+					wave_copy.Add(fighter);
 				}
-				this.team2.Add(list4);
+				this.team2.Add(wave_copy);
 			}
 			current_team = 1;
 			is_pvp = (this.team1[0][0].isPlayer() && this.team2[0][0].isPlayer());
-			passiveSkillId = num;
+			passiveSkillId = next_passive_skill_id;
 		}
 
 		public void forceFirstTeam(int first_team = 1)
@@ -76,24 +76,18 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			{
 				random = new CrossPlatformRand(getSeed0());
 			}
-			using (List<List<Fighter>>.Enumerator enumerator = team1.GetEnumerator())
+			foreach (List<Fighter> wave in team1)
 			{
-				while (enumerator.MoveNext())
+				foreach (Fighter fighter in wave)
 				{
-					foreach (Fighter fighter in enumerator.Current)
-					{
-						fighter.resetFighter(true);
-					}
+					fighter.resetFighter(true);
 				}
 			}
-			using (List<List<Fighter>>.Enumerator enumerator = team2.GetEnumerator())
+			foreach (List<Fighter> wave in team2)
 			{
-				while (enumerator.MoveNext())
+				foreach (Fighter fighter in wave)
 				{
-					foreach (Fighter fighter2 in enumerator.Current)
-					{
-						fighter2.resetFighter(true);
-					}
+					fighter.resetFighter(true);
 				}
 			}
 			wave1 = 0;
@@ -124,9 +118,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public int getFreePassiveSkillId()
 		{
-			int num = passiveSkillId + 1;
-			passiveSkillId = num;
-			return num;
+			return ++passiveSkillId;
 		}
 
 		public string CalculateFlowMd5()
@@ -137,9 +129,9 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		public string getFormattedClientLog()
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			foreach (string text in client_log)
+			foreach (string line in client_log)
 			{
-				stringBuilder.Append(text + ",\n");
+				stringBuilder.Append(line + ",\n");
 			}
 			return stringBuilder.ToString();
 		}
@@ -255,27 +247,23 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public int getGlobalModifiers(int teamNo, PassiveSkillEffect effect)
 		{
-			int num = 0;
-			using (List<Buff>.Enumerator enumerator = globalBufs.GetEnumerator())
+			int total = 0;
+			foreach (Buff buff in globalBufs)
 			{
-				while (enumerator.MoveNext())
+				if (buff.getEffect() == effect)
 				{
-					Buff buff = enumerator.Current;
-					if (buff.getEffect() == effect)
+					int buffTeamNo = teamNo;
+					if (PassiveSkillEffectComparer.isOtherAoeTarget(buff.getEffect()))
 					{
-						int num2 = teamNo;
-						if (PassiveSkillEffectComparer.isOtherAoeTarget(buff.getEffect()))
-						{
-							num2 = ((teamNo == 1) ? 2 : 1);
-						}
-						if (buff.isFromTeam(num2))
-						{
-							num += buff.getValue();
-						}
+						buffTeamNo = (teamNo == 1) ? 2 : 1;
+					}
+					if (buff.isFromTeam(buffTeamNo))
+					{
+						total += buff.getValue();
 					}
 				}
 			}
-			return num;
+			return total;
 		}
 
 		public List<Buff> getAllGlobalModifiers(int teamNo)
@@ -283,12 +271,12 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			List<Buff> list = new List<Buff>();
 			foreach (Buff buff in globalBufs)
 			{
-				int num = teamNo;
+				int buffTeamNo = teamNo;
 				if (PassiveSkillEffectComparer.isOtherAoeTarget(buff.getEffect()))
 				{
-					num = ((teamNo == 1) ? 2 : 1);
+					buffTeamNo = (teamNo == 1) ? 2 : 1;
 				}
-				if (buff.isFromTeam(num))
+				if (buff.isFromTeam(buffTeamNo))
 				{
 					list.Add(buff);
 				}
@@ -343,30 +331,27 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			string move = "";
 			if (skl_no != -1 && target != -1)
 			{
-				move = string.Concat(new object[] { skl_no, "-", target });
+				move = skl_no + "-" + target;
 			}
-			bool flag = battle.nextSimulationMove(false, move, false);
-			if (flag)
+			bool in_progress = battle.nextSimulationMove(false, move, false);
+			if (in_progress)
 			{
-				flag = battle.nextSimulationMove(true, "", false);
+				in_progress = battle.nextSimulationMove(true, "", false);
 			}
-			return battle.getBattleSimJson(flag);
+			return battle.getBattleSimJson(in_progress);
 		}
 
 		public string getBattleSimJson(bool in_progress)
 		{
-			return string.Concat(new object[]
-			{
-				"{\"battle_sim\":{\"battle_id\":",
-				this.getSeed0(),
-				",\"log\":[",
-				string.Join(",", this.getLastClientLog().ToArray()),
-				"],\"is_end\":",
-				in_progress ? 0 : 1,
-				",\"error\":\"",
-				this.getBattleError(),
-				"\"}}"
-			});
+			return "{\"battle_sim\":{\"battle_id\":"
+				+ this.getSeed0()
+				+ ",\"log\":["
+				+ string.Join(",", this.getLastClientLog().ToArray())
+				+ "],\"is_end\":"
+				+ (in_progress ? 0 : 1)
+				+ ",\"error\":\""
+				+ this.getBattleError()
+				+ "\"}}";
 		}
 
 		public void simulateBattle(string battle_moves = "")
@@ -382,27 +367,27 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public bool nextSimulationMove(bool enemy_only = false, string single_move = "", bool use_ai = false)
 		{
-			bool flag = true;
-			while (current_team == 2 && flag)
+			bool in_progress = true;
+			while (current_team == 2 && in_progress)
 			{
-				flag = nextAutoMove(false);
+				in_progress = nextAutoMove(false);
 			}
 			if (enemy_only)
 			{
-				return flag;
+				return in_progress;
 			}
 			if (single_move.Length != 0)
 			{
 				battle_moves.Clear();
 				battle_moves.Add(single_move);
 				battle_moves.Add("0-0");
-				flag = nextAutoMove(true);
+				in_progress = nextAutoMove(true);
 			}
 			else
 			{
-				flag = nextAutoMove(false);
+				in_progress = nextAutoMove(false);
 			}
-			return flag;
+			return in_progress;
 		}
 
 		private bool nextAutoMove(bool use_movelist)
@@ -414,20 +399,20 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				battle_error = "Battle too long!";
 				return false;
 			}
-			List<List<Fighter>> list;
-			List<List<Fighter>> list2;
-			int num;
-			int num2;
-			int num3;
-			int num4;
+			List<List<Fighter>> attacking_team;
+			List<List<Fighter>> defending_team;
+			int att_wave;
+			int def_wave;
+			int att_team_no;
+			int def_team_no;
 			if (current_team == 1)
 			{
-				list = team1;
-				list2 = team2;
-				num = wave1;
-				num2 = wave2;
-				num3 = 1;
-				num4 = 2;
+				attacking_team = team1;
+				defending_team = team2;
+				att_wave = wave1;
+				def_wave = wave2;
+				att_team_no = 1;
+				def_team_no = 2;
 				turns_count++;
 				addClientLog(new List<string>
 				{
@@ -447,14 +432,14 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			}
 			else
 			{
-				list = team2;
-				list2 = team1;
-				num = wave2;
-				num2 = wave1;
-				num3 = 2;
-				num4 = 1;
+				attacking_team = team2;
+				defending_team = team1;
+				att_wave = wave2;
+				def_wave = wave1;
+				att_team_no = 2;
+				def_team_no = 1;
 			}
-			if (isWaveDead(list[num]) || isWaveDead(list2[num2]))
+			if (isWaveDead(attacking_team[att_wave]) || isWaveDead(defending_team[def_wave]))
 			{
 				addClientLog(new List<string>
 				{
@@ -463,190 +448,180 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				});
 				return false;
 			}
-			bool flag = false;
-			bool flag2 = false;
-			using (IEnumerator<Fighter> enumerator = getCurrentAttackers(list[num]).GetEnumerator())
+			bool team2_attacked = false;
+			bool boss_stunned = false;
+			foreach (Fighter attacker in getCurrentAttackers(attacking_team[att_wave]))
 			{
-				while (enumerator.MoveNext())
+				bool move_chosen = false;
+				List<Fighter> att_targets = new List<Fighter>();
+				ActiveSkill skl_att = null;
+				if (attacker.getTeamNo() == 2)
 				{
-					Fighter attacker = enumerator.Current;
-					bool flag3 = false;
-					List<Fighter> list3 = new List<Fighter>();
-					ActiveSkill skl_att = null;
-					if (attacker.getTeamNo() == 2)
+					team2_attacked = true;
+				}
+				if (attacker.getTeamNo() == 1 && use_movelist)
+				{
+					string forced_move = "";
+					if (battle_moves.Count != 0)
 					{
-						flag = true;
-					}
-					if (attacker.getTeamNo() == 1 && use_movelist)
-					{
-						string forced_move = "";
-						if (battle_moves.Count != 0)
+						forced_move = battle_moves[0];
+						battle_moves.RemoveAt(0);
+						string[] move_parts = forced_move.Split(new char[] { '-' });
+						if (move_parts.Length == 2 && move_parts[0] == "100")
 						{
-							forced_move = battle_moves[0];
-							battle_moves.RemoveAt(0);
-							string[] array = forced_move.Split(new char[] { '-' });
-							if (array.Length == 2 && array[0] == "100")
+							int dialogue_no;
+							int.TryParse(move_parts[1], out dialogue_no);
+							if (dialogue_no < 1 || dialogue_no > 3)
 							{
-								int num5;
-								int.TryParse(array[1], out num5);
-								if (num5 < 1 || num5 > 3)
+								dialogue_no = 1;
+							}
+							int dialogue_heal = 0;
+							if (dialogue_last_apply_at < dialogue_last_shown_at)
+							{
+								List<DialogueSkill> dialogues = DialogueSkill.randomizeDialogueEffects(getSeed0(), dialogue_last_shown_at, dialogueSkills1, dialogueSkills2, dialogueSkills3);
+								dialogue_last_apply_at = dialogue_last_shown_at;
+								DialogueSkill dialogueSkill = dialogues[dialogue_no - 1];
+								if (attacker.getBossPoints() < dialogueSkill.getCost())
 								{
-									num5 = 1;
+									dialogueSkill = dialogues[0];
 								}
-								int num6 = 0;
-								if (dialogue_last_apply_at < dialogue_last_shown_at)
+								if (attacker.getBossPoints() >= dialogueSkill.getCost())
 								{
-									List<DialogueSkill> list4 = DialogueSkill.randomizeDialogueEffects(getSeed0(), dialogue_last_shown_at, dialogueSkills1, dialogueSkills2, dialogueSkills3);
-									dialogue_last_apply_at = dialogue_last_shown_at;
-									DialogueSkill dialogueSkill = list4[num5 - 1];
-									if (attacker.getBossPoints() < dialogueSkill.getCost())
+									attacker.chargeBossPoints(dialogueSkill.getCost());
+									attacker.addNewBuff(dialogueSkill.getEffect(), dialogueSkill.getDuration(), dialogueSkill.getValue());
+									if (dialogueSkill.getEffect() == PassiveSkillEffect.heal_val)
 									{
-										dialogueSkill = list4[0];
-									}
-									if (attacker.getBossPoints() >= dialogueSkill.getCost())
-									{
-										attacker.chargeBossPoints(dialogueSkill.getCost());
-										attacker.addNewBuff(dialogueSkill.getEffect(), dialogueSkill.getDuration(), dialogueSkill.getValue());
-										if (dialogueSkill.getEffect() == PassiveSkillEffect.heal_val)
-										{
-											num6 = dialogueSkill.getValue();
-										}
+										dialogue_heal = dialogueSkill.getValue();
 									}
 								}
-								List<string> list5 = new List<string>();
-								list5.Add("\"W\"");
-								list5.Add(attacker.toShortDataArray());
-								if (num6 > 0)
-								{
-									list5.Add("[\"heal=" + num6 + "\"]");
-								}
-								addClientLog(list5);
-								return true;
 							}
-						}
-						flag3 = verifyClientMove(forced_move, attacker, list[num], list2[num2], out list3, out skl_att);
-						if (!flag3)
-						{
-							list3 = new List<Fighter>();
-							skl_att = null;
-						}
-					}
-					if (!flag3 && attacker.isPlayer())
-					{
-						List<Fighter> targets = BattleTarget.getTargets(BattleTarget.Enum.all_enemies, attacker, list[num], list2[num2], true, 0);
-						int skill_id;
-						int skill_pos;
-						if (is_pvp)
-						{
-							PvpAI.getTarget(attacker, targets, out skill_id, out skill_pos);
-						}
-						else
-						{
-							PlayerMobsWaveAI.getTarget(attacker, targets, out skill_id, out skill_pos);
-						}
-						if (skill_id != 0)
-						{
-							skl_att = attacker.getSkillById(skill_id);
-						}
-						list3 = BattleTarget.getTargets((skl_att != null) ? skl_att.getSkillTarget() : BattleTarget.Enum.enemy, attacker, list[num], list2[num2], true, skill_pos);
-						flag3 = true;
-					}
-					if (!flag3 && !attacker.isPlayer())
-					{
-						ActiveSkill anySkill = attacker.getAnySkill();
-						if (anySkill != null)
-						{
-							list3 = BattleTarget.getTargets(anySkill.getSkillTarget(), attacker, list[num], list2[num2], anySkill.worksOnAlive(), 0);
-							if (list3.Count != 0)
+							List<string> wait_log = new List<string>();
+							wait_log.Add("\"W\"");
+							wait_log.Add(attacker.toShortDataArray());
+							if (dialogue_heal > 0)
 							{
-								skl_att = anySkill;
+								wait_log.Add("[\"heal=" + dialogue_heal + "\"]");
 							}
+							addClientLog(wait_log);
+							return true;
 						}
 					}
-					if (list3.Count == 0)
+					move_chosen = verifyClientMove(forced_move, attacker, attacking_team[att_wave], defending_team[def_wave], out att_targets, out skl_att);
+					if (!move_chosen)
 					{
-						list3 = BattleTarget.getTargets(BattleTarget.Enum.enemy, attacker, list[num], list2[num2], true, 0);
+						att_targets = new List<Fighter>();
+						skl_att = null;
 					}
-					if (skl_att != null && !skl_att.isEnabled())
+				}
+				if (!move_chosen && attacker.isPlayer())
+				{
+					List<Fighter> targets = BattleTarget.getTargets(BattleTarget.Enum.all_enemies, attacker, attacking_team[att_wave], defending_team[def_wave], true, 0);
+					int skill_id;
+					int skill_pos;
+					if (is_pvp)
 					{
-						int id = skl_att.getID();
-						int id2 = attacker.getID();
-						battle_error = string.Concat(new object[] { "attacker's #", id2, " skill #", id, " is disabled" });
-						return false;
-					}
-					bool flag4 = true;
-					foreach (Fighter fighter in list3)
-					{
-						fighter.take(attacker, skl_att);
-						if (fighter.getTeamNo() == 2 && fighter.getWait() >= 2 && BattleSimulatorParams.isFlag(BattleSimulatorParams.FLAG_BOSS_CHALLENGE_STUN_FIX))
-						{
-							flag2 = true;
-						}
-						if (attacker.getTeamNo() == 1)
-						{
-							if (skl_att != null && skl_att.getSkillTarget() == BattleTarget.Enum.all_enemies)
-							{
-								if (flag4)
-								{
-									hero_move_log.Add(skl_att.getID() + "-*");
-								}
-							}
-							else if (skl_att != null && skl_att.isHealSkill())
-							{
-								hero_move_log.Add(skl_att.getID() + "-0");
-							}
-							else
-							{
-								hero_move_log.Add(((skl_att != null) ? skl_att.getID() : 0) + "-" + fighter.getPosition());
-							}
-						}
-						flag4 = false;
-					}
-					if (skl_att != null)
-					{
-						skl_att.startCooldown(true);
-						attacker.chargeAP(skl_att.getReqAP());
+						PvpAI.getTarget(attacker, targets, out skill_id, out skill_pos);
 					}
 					else
 					{
-						attacker.increaseAP(1);
+						PlayerMobsWaveAI.getTarget(attacker, targets, out skill_id, out skill_pos);
+					}
+					if (skill_id != 0)
+					{
+						skl_att = attacker.getSkillById(skill_id);
+					}
+					att_targets = BattleTarget.getTargets((skl_att != null) ? skl_att.getSkillTarget() : BattleTarget.Enum.enemy, attacker, attacking_team[att_wave], defending_team[def_wave], true, skill_pos);
+					move_chosen = true;
+				}
+				if (!move_chosen && !attacker.isPlayer())
+				{
+					ActiveSkill anySkill = attacker.getAnySkill();
+					if (anySkill != null)
+					{
+						att_targets = BattleTarget.getTargets(anySkill.getSkillTarget(), attacker, attacking_team[att_wave], defending_team[def_wave], anySkill.worksOnAlive(), 0);
+						if (att_targets.Count != 0)
+						{
+							skl_att = anySkill;
+						}
 					}
 				}
+				if (att_targets.Count == 0)
+				{
+					att_targets = BattleTarget.getTargets(BattleTarget.Enum.enemy, attacker, attacking_team[att_wave], defending_team[def_wave], true, 0);
+				}
+				if (skl_att != null && !skl_att.isEnabled())
+				{
+					battle_error = "attacker's #" + attacker.getID() + " skill #" + skl_att.getID() + " is disabled";
+					return false;
+				}
+				bool first_target = true;
+				foreach (Fighter fighter in att_targets)
+				{
+					fighter.take(attacker, skl_att);
+					if (fighter.getTeamNo() == 2 && fighter.getWait() >= 2 && BattleSimulatorParams.isFlag(BattleSimulatorParams.FLAG_BOSS_CHALLENGE_STUN_FIX))
+					{
+						boss_stunned = true;
+					}
+					if (attacker.getTeamNo() == 1)
+					{
+						if (skl_att != null && skl_att.getSkillTarget() == BattleTarget.Enum.all_enemies)
+						{
+							if (first_target)
+							{
+								hero_move_log.Add(skl_att.getID() + "-*");
+							}
+						}
+						else if (skl_att != null && skl_att.isHealSkill())
+						{
+							hero_move_log.Add(skl_att.getID() + "-0");
+						}
+						else
+						{
+							hero_move_log.Add(((skl_att != null) ? skl_att.getID() : 0) + "-" + fighter.getPosition());
+						}
+					}
+					first_target = false;
+				}
+				if (skl_att != null)
+				{
+					skl_att.startCooldown(true);
+					attacker.chargeAP(skl_att.getReqAP());
+				}
+				else
+				{
+					attacker.increaseAP(1);
+				}
 			}
-			if (flag || flag2)
+			if (team2_attacked || boss_stunned)
 			{
 				team2_attacks_count++;
 			}
-			using (List<Fighter>.Enumerator enumerator2 = list[num].GetEnumerator())
+			foreach (Fighter fighter in attacking_team[att_wave])
 			{
-				while (enumerator2.MoveNext())
-				{
-					Fighter fighter2 = enumerator2.Current;
-					fighter2.decreaseWaits();
-				}
+				fighter.decreaseWaits();
 			}
-			if (num3 == 2 && is_select_dialogue && team2_attacks_count != dialogue_last_shown_at && team2_attacks_count % turns_select_dialogue == 0 && !isWaveDead(list2[num2]))
+			if (att_team_no == 2 && is_select_dialogue && team2_attacks_count != dialogue_last_shown_at && team2_attacks_count % turns_select_dialogue == 0 && !isWaveDead(defending_team[def_wave]))
 			{
-				List<string> list6 = new List<string>();
-				list6.Add("\"D\"");
-				string text = "[";
-				bool flag5 = true;
-				foreach (DialogueSkill dialogueSkill2 in DialogueSkill.randomizeDialogueEffects(getSeed0(), team2_attacks_count, dialogueSkills1, dialogueSkills2, dialogueSkills3))
+				List<string> dialogue_log = new List<string>();
+				dialogue_log.Add("\"D\"");
+				string dialogues_json = "[";
+				bool first_dialogue = true;
+				foreach (DialogueSkill dialogueSkill in DialogueSkill.randomizeDialogueEffects(getSeed0(), team2_attacks_count, dialogueSkills1, dialogueSkills2, dialogueSkills3))
 				{
-					text = text + ((!flag5) ? "," : "") + dialogueSkill2.toDataArray();
-					flag5 = false;
+					dialogues_json = dialogues_json + ((!first_dialogue) ? "," : "") + dialogueSkill.toDataArray();
+					first_dialogue = false;
 				}
-				text += "]";
-				list6.Add(text);
-				addClientLog(list6);
+				dialogues_json += "]";
+				dialogue_log.Add(dialogues_json);
+				addClientLog(dialogue_log);
 				dialogue_last_shown_at = team2_attacks_count;
 			}
 			current_team = ((current_team == 1) ? 2 : 1);
-			if (isWaveDead(list2[num2]))
+			if (isWaveDead(defending_team[def_wave]))
 			{
-				if (isPlayerWave(list2[num2]))
+				if (isPlayerWave(defending_team[def_wave]))
 				{
-					winner_team = num3;
+					winner_team = att_team_no;
 					addClientLog(new List<string>
 					{
 						"\"B\"",
@@ -654,10 +629,10 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 					});
 					return false;
 				}
-				num2++;
-				if (list2.Count == num2)
+				def_wave++;
+				if (defending_team.Count == def_wave)
 				{
-					winner_team = num3;
+					winner_team = att_team_no;
 					addClientLog(new List<string>
 					{
 						"\"B\"",
@@ -665,7 +640,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 					});
 					return false;
 				}
-				if (num4 == 1)
+				if (def_team_no == 1)
 				{
 					wave1++;
 				}
@@ -679,17 +654,17 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 					"\"B\"",
 					"\"wave=" + wave2 + "\""
 				});
-				List<string> list7 = new List<string>();
-				list7.Add("\"I\"");
-				foreach (Fighter fighter3 in team1[wave1])
+				List<string> wave_log = new List<string>();
+				wave_log.Add("\"I\"");
+				foreach (Fighter fighter in team1[wave1])
 				{
-					list7.Add(fighter3.toShortDataArray());
+					wave_log.Add(fighter.toShortDataArray());
 				}
-				foreach (Fighter fighter4 in team2[wave2])
+				foreach (Fighter fighter in team2[wave2])
 				{
-					list7.Add(fighter4.toShortDataArray());
+					wave_log.Add(fighter.toShortDataArray());
 				}
-				addClientLog(list7);
+				addClientLog(wave_log);
 			}
 			if (turns_count + 1 >= turns_max)
 			{
@@ -712,28 +687,27 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			{
 				return false;
 			}
-			string[] array = forced_move.Split(new char[] { '-' });
-			if (array.Length != 2)
+			string[] move_parts = forced_move.Split(new char[] { '-' });
+			if (move_parts.Length != 2)
 			{
 				battle_error = "force_move syntax error: " + forced_move;
 				return false;
 			}
-			int num;
-			int.TryParse(array[0], out num);
-			int num2;
-			int.TryParse(array[1], out num2);
-			if (num == 0)
+			int skill_id;
+			int.TryParse(move_parts[0], out skill_id);
+			int target_pos;
+			int.TryParse(move_parts[1], out target_pos);
+			if (skill_id == 0)
 			{
-				outTargets = BattleTarget.getTargets(BattleTarget.Enum.enemy, att, attackers_wave, defenders_wave, true, num2);
+				outTargets = BattleTarget.getTargets(BattleTarget.Enum.enemy, att, attackers_wave, defenders_wave, true, target_pos);
 				if (outTargets.Count != 1)
 				{
 					battle_error = "Couldnt get any target for move (melee attack)";
 					return false;
 				}
-				if (outTargets[0].getPosition() != num2)
+				if (outTargets[0].getPosition() != target_pos)
 				{
-					int position = outTargets[0].getPosition();
-					battle_error = "Melee attack - determined position:" + position + " differs of given position:" + num2;
+					battle_error = "Melee attack - determined position:" + outTargets[0].getPosition() + " differs of given position:" + target_pos;
 					return false;
 				}
 			}
@@ -741,28 +715,28 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			{
 				int id = att.getID();
 				string name = att.getName();
-				if (!att.hasSkillById(num))
+				if (!att.hasSkillById(skill_id))
 				{
-					battle_error = string.Concat(new object[] { "attacker ", name, " #", id, " has no skill #", num });
+					battle_error = "attacker " + name + " #" + id + " has no skill #" + skill_id;
 					return false;
 				}
-				ActiveSkill skillById = att.getSkillById(num);
+				ActiveSkill skillById = att.getSkillById(skill_id);
 				if (!skillById.isReady())
 				{
-					battle_error = string.Concat(new object[] { "attacker's ", name, " #", id, " skill #", num, " is not ready" });
+					battle_error = "attacker's " + name + " #" + id + " skill #" + skill_id + " is not ready";
 					return false;
 				}
 				if (!skillById.isEnabled())
 				{
-					battle_error = string.Concat(new object[] { "attacker's ", name, " #", id, " skill #", num, " is disabled" });
+					battle_error = "attacker's " + name + " #" + id + " skill #" + skill_id + " is disabled";
 					return false;
 				}
 				if (att.getAP() < skillById.getReqAP())
 				{
-					battle_error = string.Concat(new object[] { "attacker's ", name, " #", id, " has to few AP for skill #", num });
+					battle_error = "attacker's " + name + " #" + id + " has to few AP for skill #" + skill_id;
 					return false;
 				}
-				outTargets = BattleTarget.getTargets(skillById.getSkillTarget(), att, attackers_wave, defenders_wave, true, num2);
+				outTargets = BattleTarget.getTargets(skillById.getSkillTarget(), att, attackers_wave, defenders_wave, true, target_pos);
 				outSkill = skillById;
 				BattleTarget.Enum skillTarget = skillById.getSkillTarget();
 				switch (skillTarget)
@@ -770,7 +744,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				case BattleTarget.Enum.all_enemies:
 					break;
 				case BattleTarget.Enum.self:
-					if (num2 != 1)
+					if (target_pos != 1)
 					{
 						battle_error = "Using self-skill #skl_id on other target #target_pos";
 						return false;
@@ -782,10 +756,9 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 						battle_error = "Couldnt get any target for move";
 						return false;
 					}
-					if (outTargets[0].getPosition() != num2)
+					if (outTargets[0].getPosition() != target_pos)
 					{
-						int position = outTargets[0].getPosition();
-						battle_error = "Skill - determined position:" + position + " differs of given_pos:" + num2;
+						battle_error = "Skill - determined position:" + outTargets[0].getPosition() + " differs of given_pos:" + target_pos;
 						return false;
 					}
 					break;
@@ -799,104 +772,104 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public static BattleSimulator parseBattle(Dictionary<string, object> json)
 		{
-			int num = 0;
-			List<List<Fighter>> list = null;
-			List<List<Fighter>> list2 = null;
-			string text = "";
-			string text2 = "";
-			string text3 = "";
+			int seed = 0;
+			List<List<Fighter>> team1 = null;
+			List<List<Fighter>> team2 = null;
+			string server_flow = "";
+			string server_flow_md5 = "";
+			string moves = "";
 			int init_first_team = 1;
 			int init_turns_limit = 0;
 			int turns_select_dialog = 0;
 			int turns_damage_increment = 1;
-			List<DialogueSkill> list3 = new List<DialogueSkill>();
-			List<DialogueSkill> list4 = new List<DialogueSkill>();
-			List<DialogueSkill> list5 = new List<DialogueSkill>();
+			List<DialogueSkill> dialogue_skills1 = new List<DialogueSkill>();
+			List<DialogueSkill> dialogue_skills2 = new List<DialogueSkill>();
+			List<DialogueSkill> dialogue_skills3 = new List<DialogueSkill>();
 			BattleSimulatorParams.percent_magic_reduction = BattleSimulatorParams.default_percent_magic_reduction;
 			BattleSimulatorParams.flags = 0;
-			foreach (KeyValuePair<string, object> keyValuePair in json)
+			foreach (KeyValuePair<string, object> entry in json)
 			{
-				if (keyValuePair.Key == "init")
+				if (entry.Key == "init")
 				{
-					foreach (KeyValuePair<string, object> keyValuePair2 in (Dictionary<string, object>)keyValuePair.Value)
+					foreach (KeyValuePair<string, object> init_entry in (Dictionary<string, object>)entry.Value)
 					{
-						if (keyValuePair2.Key == "team1")
+						if (init_entry.Key == "team1")
 						{
-							list = BattleSimulator.parseTeam((List<object>)keyValuePair2.Value);
+							team1 = BattleSimulator.parseTeam((List<object>)init_entry.Value);
 						}
-						if (keyValuePair2.Key == "team2")
+						if (init_entry.Key == "team2")
 						{
-							list2 = BattleSimulator.parseTeam((List<object>)keyValuePair2.Value);
+							team2 = BattleSimulator.parseTeam((List<object>)init_entry.Value);
 						}
-						if (keyValuePair2.Key == "seed")
+						if (init_entry.Key == "seed")
 						{
-							num = int.Parse(keyValuePair2.Value.ToString());
+							seed = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "first_team")
+						if (init_entry.Key == "first_team")
 						{
-							init_first_team = int.Parse(keyValuePair2.Value.ToString());
+							init_first_team = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "turns_limit")
+						if (init_entry.Key == "turns_limit")
 						{
-							init_turns_limit = int.Parse(keyValuePair2.Value.ToString());
+							init_turns_limit = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "mred_per")
+						if (init_entry.Key == "mred_per")
 						{
-							BattleSimulatorParams.percent_magic_reduction = int.Parse(keyValuePair2.Value.ToString());
+							BattleSimulatorParams.percent_magic_reduction = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "flags")
+						if (init_entry.Key == "flags")
 						{
-							BattleSimulatorParams.flags = int.Parse(keyValuePair2.Value.ToString());
+							BattleSimulatorParams.flags = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "turns_select_dialogue")
+						if (init_entry.Key == "turns_select_dialogue")
 						{
-							turns_select_dialog = int.Parse(keyValuePair2.Value.ToString());
+							turns_select_dialog = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "turns_damage_increment")
+						if (init_entry.Key == "turns_damage_increment")
 						{
-							turns_damage_increment = int.Parse(keyValuePair2.Value.ToString());
+							turns_damage_increment = int.Parse(init_entry.Value.ToString());
 						}
-						if (keyValuePair2.Key == "dialogue_skills1")
+						if (init_entry.Key == "dialogue_skills1")
 						{
-							list3 = DialogueSkill.parseListOfSkills((List<object>)keyValuePair2.Value);
+							dialogue_skills1 = DialogueSkill.parseListOfSkills((List<object>)init_entry.Value);
 						}
-						if (keyValuePair2.Key == "dialogue_skills2")
+						if (init_entry.Key == "dialogue_skills2")
 						{
-							list4 = DialogueSkill.parseListOfSkills((List<object>)keyValuePair2.Value);
+							dialogue_skills2 = DialogueSkill.parseListOfSkills((List<object>)init_entry.Value);
 						}
-						if (keyValuePair2.Key == "dialogue_skills3")
+						if (init_entry.Key == "dialogue_skills3")
 						{
-							list5 = DialogueSkill.parseListOfSkills((List<object>)keyValuePair2.Value);
+							dialogue_skills3 = DialogueSkill.parseListOfSkills((List<object>)init_entry.Value);
 						}
 					}
 				}
-				if (keyValuePair.Key == "server_flow_md5")
+				if (entry.Key == "server_flow_md5")
 				{
-					text2 = keyValuePair.Value.ToString();
+					server_flow_md5 = entry.Value.ToString();
 				}
-				if (keyValuePair.Key == "server_flow")
+				if (entry.Key == "server_flow")
 				{
-					text = keyValuePair.Value.ToString();
+					server_flow = entry.Value.ToString();
 				}
-				if (keyValuePair.Key == "moves")
+				if (entry.Key == "moves")
 				{
-					text3 = keyValuePair.Value.ToString();
+					moves = entry.Value.ToString();
 				}
 			}
-			if (num != 0 && list != null && list2 != null)
+			if (seed != 0 && team1 != null && team2 != null)
 			{
-				BattleSimulator battleSimulator = new BattleSimulator(list, list2, num);
-				if (text.Length != 0)
+				BattleSimulator battleSimulator = new BattleSimulator(team1, team2, seed);
+				if (server_flow.Length != 0)
 				{
-					battleSimulator.ServerFlow = text;
+					battleSimulator.ServerFlow = server_flow;
 				}
-				if (text2.Length != 0)
+				if (server_flow_md5.Length != 0)
 				{
-					battleSimulator.ServerFlowMd5 = text2;
+					battleSimulator.ServerFlowMd5 = server_flow_md5;
 				}
-				if (text3 != string.Empty)
+				if (moves != string.Empty)
 				{
-					battleSimulator.movesQueue = text3;
+					battleSimulator.movesQueue = moves;
 				}
 				battleSimulator.forceFirstTeam(init_first_team);
 				if (init_turns_limit > 0)
@@ -905,7 +878,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				}
 				if (turns_select_dialog > 0)
 				{
-					battleSimulator.forceTurnsSelectDialogue(turns_select_dialog, turns_damage_increment, list3, list4, list5);
+					battleSimulator.forceTurnsSelectDialogue(turns_select_dialog, turns_damage_increment, dialogue_skills1, dialogue_skills2, dialogue_skills3);
 				}
 				return battleSimulator;
 			}
@@ -915,10 +888,9 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		private static List<List<Fighter>> parseTeam(List<object> json)
 		{
 			List<List<Fighter>> list = new List<List<Fighter>>();
-			foreach (object obj in json)
+			foreach (object wave in json)
 			{
-				List<Fighter> item = BattleSimulator.parseWave((List<object>)obj);
-				list.Add(item);
+				list.Add(BattleSimulator.parseWave((List<object>)wave));
 			}
 			return list;
 		}
@@ -926,9 +898,9 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		private static List<Fighter> parseWave(List<object> json)
 		{
 			List<Fighter> list = new List<Fighter>();
-			foreach (object obj in json)
+			foreach (object fighter in json)
 			{
-				list.Add(Fighter.parseFighter((Dictionary<string, object>)obj));
+				list.Add(Fighter.parseFighter((Dictionary<string, object>)fighter));
 			}
 			return list;
 		}

@@ -37,22 +37,22 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public int NextRange(int min, int max)
 		{
-			uint num = Next();
+			uint rand = Next();
 			if (min > max)
 			{
-				int num2 = min;
+				int tmp = min;
 				min = max;
-				max = num2;
+				max = tmp;
 			}
-			int num3 = 1 + max - min;
-			return min + (int)(num % num3);
+			int diff = 1 + max - min;
+			return min + (int)(rand % diff);
 		}
 
 		public bool ChancePercent(float chancePercent)
 		{
-			float num = (float)NextRange(0, 10000) / 100f;
+			float chance = NextRange(0, 10000) / 100f;
 			chancePercent = (float)Math.Round(chancePercent, 2, MidpointRounding.AwayFromZero);
-			return num <= chancePercent;
+			return chance <= chancePercent;
 		}
 
 		public static string GenerateMD5(string input)
@@ -62,15 +62,15 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				input = "";
 			}
 			byte[] bytes = Encoding.ASCII.GetBytes(input);
-			byte[] array;
+			byte[] hash;
 			using (MD5CryptoServiceProvider md5CryptoServiceProvider = new MD5CryptoServiceProvider())
 			{
-				array = md5CryptoServiceProvider.ComputeHash(bytes, 0, bytes.Length);
+				hash = md5CryptoServiceProvider.ComputeHash(bytes, 0, bytes.Length);
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < hash.Length; i++)
 			{
-				stringBuilder.Append(array[i].ToString("x2"));
+				stringBuilder.Append(hash[i].ToString("x2"));
 			}
 			return stringBuilder.ToString();
 		}

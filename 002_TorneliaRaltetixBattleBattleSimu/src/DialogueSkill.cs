@@ -81,14 +81,14 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
             CrossPlatformRand rnd = new CrossPlatformRand(seed+turns);
             Dictionary<PassiveSkillEffect, bool> refWithout = new Dictionary<PassiveSkillEffect, bool>();
 
-            result.Add(randomizeSingleSialogueEffect(rnd, list1, ref refWithout));
-            result.Add(randomizeSingleSialogueEffect(rnd, list2, ref refWithout));
-            result.Add(randomizeSingleSialogueEffect(rnd, list3, ref refWithout));
+            result.Add(randomizeSingleDialogueEffect(rnd, list1, ref refWithout));
+            result.Add(randomizeSingleDialogueEffect(rnd, list2, ref refWithout));
+            result.Add(randomizeSingleDialogueEffect(rnd, list3, ref refWithout));
 
             return result;
         }
 
-        private static DialogueSkill randomizeSingleSialogueEffect(CrossPlatformRand rnd,  List<DialogueSkill> list, ref Dictionary<PassiveSkillEffect, bool> refWithout)
+        private static DialogueSkill randomizeSingleDialogueEffect(CrossPlatformRand rnd,  List<DialogueSkill> list, ref Dictionary<PassiveSkillEffect, bool> refWithout)
         {
             int weightSum = 0;
             foreach (DialogueSkill item in list)

@@ -255,8 +255,8 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			turnsCnt = 0;
 			bossPoints = 0;
 			buffs.Clear();
-			int x = 0;
-			initMissingParams(battle, team_no, ref x);
+			int keep_passive_skill_ids = 0;
+			initMissingParams(battle, team_no, ref keep_passive_skill_ids);
 			foreach (KeyValuePair<int, ActiveSkill> it_skl in active_skills)
 			{
 				it_skl.Value.resetCooldown();
