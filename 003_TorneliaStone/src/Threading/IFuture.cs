@@ -10,6 +10,8 @@ namespace Tornelia.Stone.Threading
 		Error
 	}
 
+	public delegate void FutureCallback<T>(IFuture<T> future);
+
 	public interface IFuture<T>
 	{
 		FutureState State { get; }

@@ -1,9 +1,6 @@
 namespace Tornelia.Stone.Threading
 {
 	using System;
-	using UnityEngine;
-
-	public delegate void FutureCallback<T>(IFuture<T> future);
 
 	public interface IBackgroundWorker
 	{
