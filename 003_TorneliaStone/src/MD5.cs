@@ -24,7 +24,7 @@ namespace Tornelia.Stone
         /// <summary>
         /// If no entry with that name exists, the bytes stay null.
         /// </summary>
-        public MD5(SerializationInfo info, StreamingContext text)
+        public MD5(SerializationInfo info, StreamingContext context)
         {
             MD5BytesFragment = null;
 

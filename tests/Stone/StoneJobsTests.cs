@@ -66,7 +66,7 @@ namespace Tornelia.Tests.Stone
             shared.Recreate(e => { }, e => { }, e => { });
             IContainer container = ResourcesManager.Container;
             Assert.Same(shared, container.Resolve<ISharedObjects>());
-            Assert.Same(shared.BundleManger, container.Resolve<AssetBundleManger>());
+            Assert.Same(shared.BundleManager, container.Resolve<AssetBundleManager>());
             Assert.Same(shared.ListProcessor, container.Resolve<IAssetsListProcessor>());
             Assert.Same(Settings.Instance, container.Resolve<Settings>());
             Assert.Same(Settings.Instance, container.Resolve<ISettingsProvider>().Instance);

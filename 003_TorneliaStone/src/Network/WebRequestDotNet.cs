@@ -32,7 +32,7 @@ namespace Tornelia.Stone.Network
 		/// Filled on a buffered success, and also with the error body when the server answered with
 		/// an error status.
 		/// </summary>
-		private byte[] _reponseData;
+		private byte[] _responseData;
 		private Stream _responseStream;
 
 		public string Uri { get; }
@@ -139,31 +139,31 @@ namespace Tornelia.Stone.Network
 						stream.Write(data, 0, data.Length);
 					}
 				}
-				StringBuilder stringBuilder = new StringBuilder();
+				StringBuilder requestHeaders = new StringBuilder();
 				for (int j = 0; j < _request.Headers.Count; j++)
 				{
 					string key = _request.Headers.Keys[j];
 					string value = _request.Headers[j];
-					stringBuilder.Append(key);
-					stringBuilder.Append(": ");
-					stringBuilder.AppendLine(value);
+					requestHeaders.Append(key);
+					requestHeaders.Append(": ");
+					requestHeaders.AppendLine(value);
 				}
-				Log.Info("Request headers: \n" + stringBuilder);
+				Log.Info("Request headers: \n" + requestHeaders);
 				_response = _request.GetResponse() as HttpWebResponse;
-				StringBuilder stringBuilder2 = new StringBuilder();
+				StringBuilder responseHeaders = new StringBuilder();
 				for (int j = 0; j < _response.Headers.Count; j++)
 				{
 					string key = _response.Headers.Keys[j];
 					string value = _response.Headers[j];
-					stringBuilder2.Append(key);
-					stringBuilder2.Append(": ");
-					stringBuilder2.AppendLine(value);
+					responseHeaders.Append(key);
+					responseHeaders.Append(": ");
+					responseHeaders.AppendLine(value);
 				}
-				Log.Info("Response headers: \n" + stringBuilder2);
+				Log.Info("Response headers: \n" + responseHeaders);
 				// Only 200 and 100 count as success. Any other status that arrives here sets
 				// HasFailed, with the status description as Error. Statuses that GetResponse
 				// raises as a WebException are handled in the catch block instead.
-				if ((int)_response.StatusCode != 200 && _response.StatusCode != HttpStatusCode.Continue)
+				if (_response.StatusCode != HttpStatusCode.OK && _response.StatusCode != HttpStatusCode.Continue)
 				{
 					HasFailed = true;
 					ResponseCode = (long)_response.StatusCode;
@@ -181,7 +181,7 @@ namespace Tornelia.Stone.Network
 					{
 						using (Stream responseStream = _response.GetResponseStream())
 						{
-							_reponseData = ReadToEnd(responseStream);
+							_responseData = ReadToEnd(responseStream);
 						}
 					}
 					ResponseCode = (long)_response.StatusCode;
@@ -192,17 +192,17 @@ namespace Tornelia.Stone.Network
 				Log.Info("WebRequestDotNet failed: " + ex);
 				HasFailed = true;
 				Error = ex.Message;
-				WebException ex2 = ex as WebException;
-				if (ex2 != null)
+				WebException webException = ex as WebException;
+				if (webException != null)
 				{
 					// Appends the WebException status, e.g. "... Status: ProtocolError". When a
 					// response came with the exception, its code, description and body are read as
 					// well.
-					Error = Error + " Status: " + ex2.Status;
-					HttpWebResponse httpWebResponse = ex2.Response as HttpWebResponse;
+					Error = Error + " Status: " + webException.Status;
+					HttpWebResponse httpWebResponse = webException.Response as HttpWebResponse;
 					if (httpWebResponse != null)
 					{
-						ReadErorResponse(httpWebResponse);
+						ReadErrorResponse(httpWebResponse);
 					}
 				}
 			}
@@ -216,7 +216,7 @@ namespace Tornelia.Stone.Network
 		/// Failures here are only logged, so an unreadable error body leaves the values already
 		/// recorded in place.
 		/// </summary>
-		private void ReadErorResponse(HttpWebResponse response)
+		private void ReadErrorResponse(HttpWebResponse response)
 		{
 			try
 			{
@@ -224,7 +224,7 @@ namespace Tornelia.Stone.Network
 				Error += " Description: " + response.StatusDescription;
 				using (Stream responseStream = response.GetResponseStream())
 				{
-					_reponseData = ReadToEnd(responseStream);
+					_responseData = ReadToEnd(responseStream);
 				}
 			}
 			catch (Exception ex)
@@ -243,32 +243,32 @@ namespace Tornelia.Stone.Network
 		/// </summary>
 		public static byte[] ReadToEnd(Stream stream)
 		{
-			byte[] array = new byte[4096];
-			int num = 0;
-			int num2;
-			while ((num2 = stream.Read(array, num, array.Length - num)) > 0)
+			byte[] buffer = new byte[4096];
+			int count = 0;
+			int read;
+			while ((read = stream.Read(buffer, count, buffer.Length - count)) > 0)
 			{
-				num += num2;
-				if (num == array.Length)
+				count += read;
+				if (count == buffer.Length)
 				{
-					int num3 = stream.ReadByte();
-					if (num3 != -1)
+					int nextByte = stream.ReadByte();
+					if (nextByte != -1)
 					{
-						byte[] array2 = new byte[array.Length * 2];
-						Buffer.BlockCopy(array, 0, array2, 0, array.Length);
-						Buffer.SetByte(array2, num, (byte)num3);
-						array = array2;
-						num++;
+						byte[] grown = new byte[buffer.Length * 2];
+						Buffer.BlockCopy(buffer, 0, grown, 0, buffer.Length);
+						Buffer.SetByte(grown, count, (byte)nextByte);
+						buffer = grown;
+						count++;
 					}
 				}
 			}
-			byte[] array3 = array;
-			if (array.Length != num)
+			byte[] result = buffer;
+			if (buffer.Length != count)
 			{
-				array3 = new byte[num];
-				Buffer.BlockCopy(array, 0, array3, 0, num);
+				result = new byte[count];
+				Buffer.BlockCopy(buffer, 0, result, 0, count);
 			}
-			return array3;
+			return result;
 		}
 
 		/// <summary>
@@ -280,11 +280,11 @@ namespace Tornelia.Stone.Network
 			// Streamed requests never buffer a body, so both buffered getters refuse them.
 			if (IsResponseStreamed)
 				throw new InvalidOperationException("Could not get downloaded data if IsResponseStreamed is false");
-			if (_reponseData == null)
+			if (_responseData == null)
 				return null;
 			try
 			{
-				return Encoding.UTF8.GetString(_reponseData);
+				return Encoding.UTF8.GetString(_responseData);
 			}
 			catch
 			{
@@ -296,7 +296,7 @@ namespace Tornelia.Stone.Network
 		{
 			if (IsResponseStreamed)
 				throw new InvalidOperationException("Could not get downloaded data if IsResponseStreamed is false");
-			return _reponseData;
+			return _responseData;
 		}
 
 		public Stream GetResponseStream()

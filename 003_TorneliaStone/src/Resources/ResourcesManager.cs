@@ -86,17 +86,17 @@ namespace Tornelia.Stone.Resources
                 onLoad?.Invoke(null, () => { });
                 return;
             }
-            _shared.BundleManger.GetAssetBundle(info, onLoad, onProgress, 0);
+            _shared.BundleManager.GetAssetBundle(info, onLoad, onProgress, 0);
         }
 
         public List<ResourceInfo> GetAssetsInUse()
         {
-            return _shared?.BundleManger?.GetAssetsInUse();
+            return _shared?.BundleManager?.GetAssetsInUse();
         }
 
         public int AssetsInUseCount()
         {
-            return _shared?.BundleManger?.AssetsInUseCount() ?? 0;
+            return _shared?.BundleManager?.AssetsInUseCount() ?? 0;
         }
 
         public void CheckForAssetsListUpdates(Action<bool> triggerOnce, string newAssetsCRC, bool forced)
@@ -111,7 +111,7 @@ namespace Tornelia.Stone.Resources
 
         public AssetBundleInfo GetAssetBundleInfo(int id)
         {
-            return _shared.BundleManger.GetAssetBundleInfo(id);
+            return _shared.BundleManager.GetAssetBundleInfo(id);
         }
 
         public int GetTotalCount()
@@ -131,7 +131,7 @@ namespace Tornelia.Stone.Resources
         public void ResumeDownload()
         {
             _shared.Remote.IsPaused = false;
-            _shared.BundleManger.ResumeDownload();
+            _shared.BundleManager.ResumeDownload();
         }
 
         public void DownloadAssetsList(Action<bool> triggerOnce, string newAssetsCRC)
@@ -164,27 +164,27 @@ namespace Tornelia.Stone.Resources
 
         public int GetAllCount()
         {
-            return _shared.BundleManger.GetAllCount();
+            return _shared.BundleManager.GetAllCount();
         }
 
         public int GetCurrentlyDownloadingCount()
         {
-            return _shared.BundleManger.GetCurrentlyDownloadingCount();
+            return _shared.BundleManager.GetCurrentlyDownloadingCount();
         }
 
         public int TotalPriorityQueuedCount()
         {
-            return _shared.BundleManger.TotalPriorityQueuedCount();
+            return _shared.BundleManager.TotalPriorityQueuedCount();
         }
 
         public bool HasCachedAssetBundle(int id)
         {
-            return _shared.BundleManger.HasCachedAssetBundle(id);
+            return _shared.BundleManager.HasCachedAssetBundle(id);
         }
 
         public bool HasCachedAssetBundle(AssetBundleInfo info)
         {
-            return _shared.BundleManger.HasCachedAssetBundle(info);
+            return _shared.BundleManager.HasCachedAssetBundle(info);
         }
 
         public bool CleanCache()
@@ -196,7 +196,7 @@ namespace Tornelia.Stone.Resources
 
         private void OnRemoteError(RemoteDataProvider.DownloadException downloadError)
         {
-            _shared.BundleManger.Reset();
+            _shared.BundleManager.Reset();
             Logging.Log.Error(downloadError.ToString());
             string shortened = downloadError.Message + "\n" + downloadError.Uri;
             _shared.Config.OnShowAlertAndReload?.Invoke(shortened);
@@ -206,7 +206,7 @@ namespace Tornelia.Stone.Resources
 
         private void OnInternalError(string error)
         {
-            _shared.BundleManger.Reset();
+            _shared.BundleManager.Reset();
             Dispatcher.InvokeAsync(() =>
             {
                 Logging.Log.Message(MessageType.Error, error);
@@ -218,7 +218,7 @@ namespace Tornelia.Stone.Resources
 
         private void OnLocalError(string error)
         {
-            _shared.BundleManger.Reset();
+            _shared.BundleManager.Reset();
             Logging.Log.Info("Local error occured: ", error);
             _shared.Config.OnShowAlertAndReload?.Invoke(error);
             _shared.OnReload();
@@ -277,7 +277,7 @@ namespace Tornelia.Stone.Resources
 
         public void Tick()
         {
-            _shared?.BundleManger?.Tick();
+            _shared?.BundleManager?.Tick();
         }
     }
 }

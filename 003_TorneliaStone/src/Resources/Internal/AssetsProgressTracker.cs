@@ -7,7 +7,7 @@ namespace Tornelia.Stone.Resources.Internal
 
 	/// <summary>
 	/// This class triggers delegates with progress parameters.
-	/// Provides a method for AssetsBundleManager to call,
+	/// Provides a method for AssetBundleManager to call,
 	/// which will in turn, calculate value from zero to one for all AssetBundles, that are currently being downloaded.
 	/// </summary>
 	internal class AssetsProgressTracker : IDisposable
@@ -34,7 +34,7 @@ namespace Tornelia.Stone.Resources.Internal
 		public void StartMeasureProgress()
 		{
 			this._previousProgress = 0.0f;
-			this._assetsToDownloadCount = _shared.BundleManger.TotalPriorityQueuedCount() + _shared.BundleManger.GetCurrentlyDownloadingCount();
+			this._assetsToDownloadCount = _shared.BundleManager.TotalPriorityQueuedCount() + _shared.BundleManager.GetCurrentlyDownloadingCount();
 		}
 
 		public void ResetTotalProgress()
@@ -57,8 +57,8 @@ namespace Tornelia.Stone.Resources.Internal
 				return;
 			}
 
-			int priorityQueueCount = _shared.BundleManger.TotalPriorityQueuedCount();
-			int currentlyDownloadingCount = _shared.BundleManger.GetCurrentlyDownloadingCount();
+			int priorityQueueCount = _shared.BundleManager.TotalPriorityQueuedCount();
+			int currentlyDownloadingCount = _shared.BundleManager.GetCurrentlyDownloadingCount();
 			this._assetsToDownloadCount = Mathf.Max(this._assetsToDownloadCount, priorityQueueCount + currentlyDownloadingCount);
 
 			int currentMaximumDownloadCount = this._assetsToDownloadCount;
@@ -67,7 +67,7 @@ namespace Tornelia.Stone.Resources.Internal
 
 			float totalDownloadingAssetsProgress = 0.0f;
 			for (int x = 0; x < currentlyDownloadingCount; x++)
-				totalDownloadingAssetsProgress += _shared.BundleManger.GetBundleDownloadProgress(x);
+				totalDownloadingAssetsProgress += _shared.BundleManager.GetBundleDownloadProgress(x);
 			
 			float totalDownloadingAssetsProgressPerBundle = (1.0f / currentMaximumDownloadCount) * totalDownloadingAssetsProgress;
 			float progress = (float)(totalAssetsQueued / currentMaximumDownloadCount + totalDownloadingAssetsProgressPerBundle);

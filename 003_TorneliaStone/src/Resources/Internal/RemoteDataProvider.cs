@@ -314,7 +314,7 @@ namespace Tornelia.Stone.Resources.Internal
 
                 Log.Info("Got response. Headers: ", response.Headers);
 
-                if ((int)response.StatusCode == 409 || (int)response.StatusCode == 504 || (int)response.StatusCode == 408)
+                if (response.StatusCode == HttpStatusCode.Conflict || response.StatusCode == HttpStatusCode.GatewayTimeout || response.StatusCode == HttpStatusCode.RequestTimeout)
                 {
                     OnHTTPResponse?.Invoke(new HTTPResponseInfo((long)response.StatusCode, "remote data: " + response.StatusDescription ?? string.Empty));
 
@@ -322,7 +322,7 @@ namespace Tornelia.Stone.Resources.Internal
                     yield break;
                 }
 
-                if ((int)response.StatusCode != 200)
+                if (response.StatusCode != HttpStatusCode.OK)
                 {
                     OnHTTPResponse?.Invoke(new HTTPResponseInfo((long)response.StatusCode, "remote data: " + response.StatusDescription ?? string.Empty));
 
@@ -360,8 +360,7 @@ namespace Tornelia.Stone.Resources.Internal
                 Thread.MemoryBarrier(); //reading isFinished - it could be false if optimized
                 info.Progress?.Invoke(dataProgress, normalizedProgress);
 
-                const long httpStatusCodeOK = 200;
-                if ((int)response.StatusCode != httpStatusCodeOK)
+                if (response.StatusCode != HttpStatusCode.OK)
                 {
                     Log.Warning("Got non-OK HTTP Statuc Code after data has been read", "Code: ", response.StatusCode, "Description: ", response.StatusDescription);
                     OnHTTPResponse?.Invoke(new HTTPResponseInfo((long)response.StatusCode, "remote data after downloading: " + response.StatusDescription ?? string.Empty));

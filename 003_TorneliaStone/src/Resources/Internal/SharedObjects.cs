@@ -27,7 +27,7 @@ namespace Tornelia.Stone.Resources.Internal
 		public string						HostURI;
 		public string						Platform;
 		public AssetBundleStorageProvider	Storage;
-		public AssetBundleManger			BundleManger;
+		public AssetBundleManager			BundleManager;
 		public Action<string>				OnInternalError;
 		public AssetsDownloadingManager		AssetsDownloadingManager;
 
@@ -50,7 +50,7 @@ namespace Tornelia.Stone.Resources.Internal
 			this.Tracker?.Dispose();
 			this.Storage?.Dispose();
 			this.ListProcessor?.Dispose();
-			this.BundleManger?.Dispose();
+			this.BundleManager?.Dispose();
 
 			this.HostURI = null;
 			this.Platform = null;
@@ -100,7 +100,7 @@ namespace Tornelia.Stone.Resources.Internal
 			container.BindToAsSignle<IAssetsBulkDownloaderFactory, AssetsBulkDownloaderFactory>();
 			container.BindToAsSignle<IAssetsStorage, AssetsStorage>();
 			container.BindToAsSignle<IBackgroundWorker, BackgroundWorker>();
-			container.BindAsSingle<AssetBundleManger>();
+			container.BindAsSingle<AssetBundleManager>();
 			container.BindAsSingle<AssetsSaver>();
 			container.BindToAsSignle<IAssetsListProcessor, AssetsListProcessor>();
 			container.BindToAsSignle<IOldBundlesConverter, OldBundlesConverter>();
@@ -116,7 +116,7 @@ namespace Tornelia.Stone.Resources.Internal
 		{
 			this.AssetsDownloadingManager 	= container.Resolve<AssetsDownloadingManager>();
 			this.AssetsBulkDownloaderFactory = container.Resolve<IAssetsBulkDownloaderFactory>();
-			this.BundleManger				= container.Resolve<AssetBundleManger>();
+			this.BundleManager				= container.Resolve<AssetBundleManager>();
 			this.ListProcessor				= container.Resolve<IAssetsListProcessor>();
 			Settings.Instance				= container.Resolve<Settings>();
 		}

@@ -89,14 +89,14 @@ namespace Tornelia.Stone.Resources.AssetsDownloading.Internal
 			{
 				try
 				{
-					int fileId = int.Parse(assetEntries.Key);
+					int graphicId = int.Parse(assetEntries.Key);
 					var values = (JArray) assetEntries.Value;
-					int id = int.Parse(values[0].ToString());
-					int version = int.Parse(values[1].ToString());
+					int fileId = int.Parse(values[0].ToString());
+					int size = int.Parse(values[1].ToString());
 					var md5 = MD5.FromString(values[2].ToString());
-					int size = int.Parse(values[3].ToString());
-					bool event_ = bool.Parse(values[4].ToString());
-					var entry = new AssetEntry(id, fileId, version, md5, size, event_);
+					int type = int.Parse(values[3].ToString());
+					bool shouldBePredownloaded = bool.Parse(values[4].ToString());
+					var entry = new AssetEntry(fileId, graphicId, size, md5, type, shouldBePredownloaded);
 					newEntries.Add(entry);
 				}
 				catch (Exception e)

@@ -19,7 +19,7 @@ using Time = Tornelia.Stone.Utils.Time;
 
 namespace Tornelia.Stone.Resources.Internal
 {
-    internal class AssetBundleManger : IDisposable
+    internal class AssetBundleManager : IDisposable
     {
         public const int DEFAULT_BUNDLE_BUFFER_SIZE = 512 * 1024;
         public const int BUNDLE_LOAD_MAX_TRIES = 10;
@@ -40,7 +40,7 @@ namespace Tornelia.Stone.Resources.Internal
         public int AssetsInUseCount() => _assetsInUse.Count;
 
         [Inject]
-        public AssetBundleManger(SharedObjects shared, AssetsSaver assetsSaver, Settings settings, IAssetsListProcessor assetsListProcessor)
+        public AssetBundleManager(SharedObjects shared, AssetsSaver assetsSaver, Settings settings, IAssetsListProcessor assetsListProcessor)
         {
             _shared = shared;
             _assetsSaver = assetsSaver;
@@ -543,7 +543,7 @@ namespace Tornelia.Stone.Resources.Internal
 
             if (_shared.Storage.HasData(filename))
             {
-                _shared.BundleManger.ProcessData(_shared.Storage.GetAbsoluteFilePath(filename), callback, assetBundle.GraphicsId);
+                _shared.BundleManager.ProcessData(_shared.Storage.GetAbsoluteFilePath(filename), callback, assetBundle.GraphicsId);
                 return true;
             }
 
@@ -581,7 +581,7 @@ namespace Tornelia.Stone.Resources.Internal
 
             downloader.StartDownloading().WaitOnMainThread(() =>
             {
-                if (_shared?.BundleManger == null)
+                if (_shared?.BundleManager == null)
                 {
                     return;
                 }
@@ -613,7 +613,7 @@ namespace Tornelia.Stone.Resources.Internal
 
                 _assetsSaver.Save(downloader.DownloadedEntries.Single(), downloadBuffer);
                 ResourcesManager.Log("Single bundle downloaded, ID: ", assetBundle.GraphicsId);
-                _shared.BundleManger.ProcessData(downloadBuffer.Buffer.ToExactBuffer(), callback, assetBundle.GraphicsId);
+                _shared.BundleManager.ProcessData(downloadBuffer.Buffer.ToExactBuffer(), callback, assetBundle.GraphicsId);
             });
         }
 
