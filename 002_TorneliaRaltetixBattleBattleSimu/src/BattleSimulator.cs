@@ -358,7 +358,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 		{
 			if (battle_moves.Length > 0)
 			{
-				this.battle_moves.AddRange(battle_moves.Split(new char[] { '.' }));
+				this.battle_moves.AddRange(battle_moves.Split('.'));
 			}
 			while (this.nextAutoMove(battle_moves.Length > 0))
 			{
@@ -466,7 +466,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 					{
 						forced_move = battle_moves[0];
 						battle_moves.RemoveAt(0);
-						string[] move_parts = forced_move.Split(new char[] { '-' });
+						string[] move_parts = forced_move.Split('-');
 						if (move_parts.Length == 2 && move_parts[0] == "100")
 						{
 							int dialogue_no;
@@ -687,7 +687,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 			{
 				return false;
 			}
-			string[] move_parts = forced_move.Split(new char[] { '-' });
+			string[] move_parts = forced_move.Split('-');
 			if (move_parts.Length != 2)
 			{
 				battle_error = "force_move syntax error: " + forced_move;

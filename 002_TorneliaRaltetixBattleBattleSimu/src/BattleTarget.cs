@@ -96,7 +96,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 				    Fighter loweset_hpp_friend = null;
 				    foreach(Fighter f in my_team) {
 					    if(!only_alive || !f.isDead()) {
-						    if((object)f != (object)me) {
+						    if(f != me) {
 							    // should not include myself
 							    if(loweset_hpp_friend == null || f.getHpp() < min_hpp) {
 								    loweset_hpp_friend = f; 
