@@ -9,7 +9,7 @@ namespace Tornelia.Raltetix.Battle.BattleSimulator
 
 		public static readonly int default_percent_magic_reduction = 100;
 
-		public static int percent_magic_reduction = 100;
+		public static int percent_magic_reduction = default_percent_magic_reduction;
 
 		public static int flags = 0;
 
