@@ -685,9 +685,12 @@ namespace Tornelia.Stone.Resources.Internal
                 _downloadingBundleRef.Remove(bundleRef);
                 // A bundle that did not load goes back to its requests, which retry it. A null
                 // resource comes with an internal error, whose reload drops the requests.
-                for (int i = 0; i < onLoad.Count && resource != null; ++i)
+                if (resource != null)
                 {
-                    onLoad[i]?.Invoke(resource, () => { });
+                    for (int i = 0; i < onLoad.Count; ++i)
+                    {
+                        onLoad[i]?.Invoke(resource, () => { });
+                    }
                 }
                 DownloadNextAsset();
             }
